@@ -1,0 +1,594 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Net;
+using System.IO;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using PxtDroidCore;
+using System.IO.Compression;
+using Android.Webkit;
+using Resources;
+
+namespace WebShell
+{
+    internal class LocalPageViewClient : Org.Apache.Cordova.Engine.SystemWebViewClient
+    {
+        AppLib.ErpAppWebFragment fragment;
+
+        readonly int appDataVersion;
+
+        readonly string appDataDir;
+        readonly string clientAppsDir;
+        readonly string homePageUrl;
+
+        AppLib.OnHomePageLoaded homePageHandler;
+
+        Dictionary<string, string> _AppFilesMap;
+
+        public bool hasResourceMap;
+
+        public LocalPageViewClient(
+            int appDataVersion,
+            string appDataDir,
+            string clientAppsDir,
+            string rootFolderName,
+            AppLib.OnHomePageLoaded handler,
+            Dictionary<string, string> appFilesMap = null
+            ) : base()
+        {
+            this.fragment = null;
+
+            this.appDataVersion = appDataVersion;
+            this.appDataDir = appDataDir;
+            this.clientAppsDir = clientAppsDir;
+            this.homePageUrl = rootFolderName;
+
+            this.homePageHandler = handler;
+
+            this._AppFilesMap = appFilesMap;
+        }
+
+        string _FinalString()
+        {
+            return "YOUR_PASSPHRASE";
+        }
+
+        public override bool ShouldOverrideUrlLoading(WebView e, string v)
+        {
+            if (v.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
+                return false;
+
+            if (fragment != null)
+            {
+                fragment.OpenExternalUrl(v);
+            }
+
+            return true;
+        }
+
+        public override bool ShouldOverrideUrlLoading(WebView e, IWebResourceRequest v)
+        {
+            string url = v.Url.ToString();
+
+            while (url.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+
+            while (true)
+            {
+                if (fragment != null)
+                {
+                    fragment.OpenExternalUrl(url);
+                }
+
+                break;
+            }
+
+            return true;
+        }
+
+        public override void OnReceivedSslError(WebView e, Android.Webkit.SslErrorHandler v, Android.Net.Http.SslError x)
+        {
+            v.Cancel();
+        }
+
+        public override void OnPageFinished(WebView e, string v)
+        {
+            base.OnPageFinished(e, v);
+
+            if (v == homePageUrl)
+            {
+                homePageHandler();
+            }
+        }
+
+        public override WebResourceResponse ShouldInterceptRequest(WebView e, string v)
+        {
+            if (!v.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
+                return null;
+
+            string fileName = new Uri(v).AbsolutePath;
+
+            byte[] buffer = null;
+
+            while (true)
+            {
+                if (fileName == "/index.html")
+                {
+                    try
+                    {
+                        buffer = System.IO.File.ReadAllBytes(Path.Combine(appDataDir, "index.html"));
+                    }
+                    catch (System.Exception ex)
+                    {
+
+                    }
+                }
+
+                if (buffer != null)
+                {
+                    break;
+                }
+
+                string encryptedFileName = string.Empty;
+
+                while (_AppFilesMap != null)
+                {
+                    _AppFilesMap.TryGetValue(fileName, out encryptedFileName);
+                    break;
+                }
+
+                if (!string.IsNullOrEmpty(encryptedFileName))
+                    buffer = DecryptToArray(Path.Combine(appDataDir, encryptedFileName));
+                else
+                {
+                    return new WebResourceResponse("text/html", "UTF-8", new MemoryStream(System.Text.Encoding.UTF8.GetBytes("")));
+                }
+
+                break;
+            }
+
+            while (true)
+            {
+                string mimeType = string.Empty;
+
+                if (System.IO.Path.GetExtension(fileName) == ".jpg")
+                {
+                    mimeType = "image/jpeg";
+                }
+                else if (System.IO.Path.GetExtension(fileName) == ".jpeg")
+                {
+                    mimeType = StringDecoder.DecodeString(980);
+                }
+                else if (System.IO.Path.GetExtension(fileName) == ".png")
+                {
+                    mimeType = "image/png";
+                }
+                else if (System.IO.Path.GetExtension(fileName) == ".svg")
+                {
+                    mimeType = "image/svg+xml";
+                }
+                else if (System.IO.Path.GetExtension(fileName) == StringDecoder.DecodeString(944))
+                {
+                    mimeType = StringDecoder.DecodeString(1084);
+                }
+                else
+                {
+                    mimeType = "text/plain";
+                }
+
+                return new WebResourceResponse(mimeType, "UTF-8", new MemoryStream(buffer));
+            }
+        }
+
+        public void LoadResourceMap()
+        {
+            _AppFilesMap = ReadResourceMap(appDataVersion);
+
+            hasResourceMap = (_AppFilesMap != null);
+        }
+
+        public Dictionary<string, string> ReadResourceMap(int version)
+        {
+            if (GetCurrentAppDataVersion() != version)
+                return null;
+
+            string path = System.IO.Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static");
+
+            if (!System.IO.Directory.Exists(path))
+                return null;
+
+            string[] fileList = System.IO.Directory.GetFiles(path, "*.cfg");
+
+            if (fileList.Length > 0)
+            {
+                Dictionary<string, string> map = new Dictionary<string, string>();
+
+                string filePath = fileList[0];
+
+                byte[] cipherBytes = DecryptToArray(filePath);
+
+                if (cipherBytes != null)
+                {
+                    string[] content = System.Text.Encoding.UTF8.GetString(cipherBytes).Split(new char[] { '\n' });
+
+                    foreach (string s in content)
+                    {
+                        string[] s_map = s.Split(new char[] { '|' });
+
+                        if (s_map.Length == 2)
+                        {
+                            map.Add(s_map[0].Trim(), s_map[1].Trim());
+                        }
+                    }
+                }
+
+                return map;
+            }
+
+            return null;
+        }
+
+        int GetCurrentAppDataVersion()
+        {
+            int ret = 0;
+
+            try
+            {
+                string content = System.IO.File.ReadAllText(System.IO.Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static", "version.txt"));
+
+                while (!string.IsNullOrEmpty(content))
+                {
+                    ret = int.Parse(content);
+                    break;
+                }
+            }
+            catch (System.Exception ex)
+            {
+                ret = 0;
+            }
+
+            return ret;
+        }
+
+        void SaveAppDataVersion(int version)
+        {
+            try
+            {
+                System.IO.File.WriteAllText(System.IO.Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static", "version.txt"), version.ToString());
+            }
+            catch (System.Exception ex)
+            {
+
+            }
+        }
+
+        byte[] GenerateRandomBytes()
+        {
+            byte[] bytes = new byte[8];
+            Generate1stByte(ref bytes);
+
+            return bytes;
+        }
+
+        void Generate1stByte(ref byte[] bytes)
+        {
+            bytes[0] = byte.Parse(StringDecoder.DecodeString(1202));
+            Generate2ndByte(ref bytes);
+        }
+
+        void Generate2ndByte(ref byte[] bytes)
+        {
+            bytes[1] = byte.Parse(StringDecoder.DecodeString(1210));
+            Generate3rdByte(ref bytes);
+        }
+
+        void Generate3rdByte(ref byte[] bytes)
+        {
+            bytes[2] = byte.Parse(StringDecoder.DecodeString(1216));
+            Generate4thByte(ref bytes);
+        }
+
+        void Generate4thByte(ref byte[] bytes)
+        {
+            bytes[3] = byte.Parse(StringDecoder.DecodeString(1224));
+            Generate5thByte(ref bytes);
+        }
+
+        void Generate5thByte(ref byte[] bytes)
+        {
+            bytes[4] = byte.Parse(StringDecoder.DecodeString(1232));
+            Generate6thByte(ref bytes);
+        }
+
+        void Generate6thByte(ref byte[] bytes)
+        {
+            bytes[5] = byte.Parse(StringDecoder.DecodeString(1240));
+            Generate7thByte(ref bytes);
+        }
+
+        void Generate7thByte(ref byte[] bytes)
+        {
+            bytes[6] = byte.Parse(StringDecoder.DecodeString(1248));
+            Generate8thByte(ref bytes);
+        }
+
+        void Generate8thByte(ref byte[] bytes)
+        {
+            bytes[7] = byte.Parse(StringDecoder.DecodeString(1254));
+        }
+
+        byte[] Encrypt(byte[] clearBytes, byte[] passwordBytes)
+        {
+            while (true)
+            {
+                while (true)
+                {
+                    byte[] encryptedBytes = null;
+
+                    byte[] saltBytes = GenerateRandomBytes();
+
+                    while (true)
+                    {
+                        using (MemoryStream ms = new MemoryStream())
+                        {
+                            using (RijndaelManaged AES = new RijndaelManaged())
+                            {
+                                AES.KeySize = 256;
+                                AES.BlockSize = 128;
+
+                                var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
+                                AES.Key = key.GetBytes(AES.KeySize / 8);
+                                AES.IV = key.GetBytes(AES.BlockSize / 8);
+
+                                AES.Mode = CipherMode.CBC;
+
+                                using (var cs = new CryptoStream(ms, AES.CreateEncryptor(), CryptoStreamMode.Write))
+                                {
+                                    cs.Write(clearBytes, 0, clearBytes.Length);
+                                    cs.Close();
+                                }
+
+                                encryptedBytes = ms.ToArray();
+                            }
+                        }
+
+                        break;
+                    }
+                    return encryptedBytes;
+                }
+            }
+        }
+
+        byte[] Decrypt(byte[] cipherBytes, byte[] passwordBytes)
+        {
+            while (true)
+            {
+                byte[] clearBytes = null;
+
+                byte[] saltBytes = GenerateRandomBytes();
+
+                try
+                {
+                    using (MemoryStream ms = new MemoryStream())
+                    {
+                        using (RijndaelManaged AES = new RijndaelManaged())
+                        {
+                            AES.KeySize = 256;
+                            AES.BlockSize = 128;
+
+                            var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
+                            AES.Key = key.GetBytes(AES.KeySize / 8);
+                            AES.IV = key.GetBytes(AES.BlockSize / 8);
+
+                            AES.Mode = CipherMode.CBC;
+
+                            using (var cs = new CryptoStream(ms, AES.CreateDecryptor(), CryptoStreamMode.Write))
+                            {
+                                cs.Write(cipherBytes, 0, cipherBytes.Length);
+                                cs.Close();
+                            }
+
+                            while (true)
+                            {
+                                clearBytes = ms.ToArray();
+                                break;
+                            }
+                        }
+                    }
+                }
+                catch (System.Exception ex)
+                {
+
+                }
+
+                return clearBytes;
+            }
+        }
+
+        void EncryptFileWithPassphrase(string sourceFilePath, string encodedFilePath)
+        {
+            while (true)
+            {
+                byte[] clearBytes = System.IO.File.ReadAllBytes(sourceFilePath);
+                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+
+                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+
+                while (true)
+                {
+                    byte[] cipherBytes = Encrypt(clearBytes, passwordBytes);
+                    System.IO.File.WriteAllBytes(encodedFilePath, cipherBytes);
+
+                    break;
+                }
+                break;
+            }
+        }
+
+        void DecryptFileWithPassphrase(string sourceFilePath, string outputFilePath)
+        {
+            while (true)
+            {
+                byte[] cipherBytes = System.IO.File.ReadAllBytes(sourceFilePath);
+                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+
+                byte[] clearBytes = Decrypt(cipherBytes, passwordBytes);
+                System.IO.File.WriteAllBytes(outputFilePath, clearBytes);
+
+                break;
+            }
+        }
+
+        byte[] GetLocalAssetFile(string fileName)
+        {
+            while (fragment != null)
+            {
+                return fragment.GetLocalAssetFile(fileName);
+            }
+
+            return null;
+        }
+
+        byte[] DecryptToArray(string file)
+        {
+            byte[] buffer;
+            byte[] passwordBytes;
+
+            while (true)
+            {
+                do
+                {
+                    buffer = System.IO.File.ReadAllBytes(file);
+                } while (false);
+
+                passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+
+                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+
+                break;
+            }
+
+            return Decrypt(buffer, passwordBytes);
+        }
+
+        void EncrypttToFile(string value, string outputFilePath)
+        {
+            while (true)
+            {
+                byte[] clearBytes = System.Text.Encoding.UTF8.GetBytes(value);
+                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+
+                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+
+                byte[] cipherBytes = Encrypt(clearBytes, passwordBytes);
+                System.IO.File.WriteAllBytes(outputFilePath, cipherBytes);
+
+                break;
+            }
+        }
+
+        public async Task<string> DownloadAndUnpackAsync(string serverEndPoint, string themeCssEndPoint, FileTransferProgressIndicator progressHandler)
+        {
+            string ret = string.Empty;
+
+            String download_file;
+
+            download_file = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), StringDecoder.DecodeString(7278));
+            if (!Directory.Exists(download_file))
+            {
+                Directory.CreateDirectory(download_file);
+            }
+
+            download_file = Path.Combine(download_file, "content.zip");
+
+            while (true)
+            {
+                try
+                {
+                    int download_status;
+
+                    download_status = await new AppLib.GetUpdatesUrl("", 1, "").DownloadFileAsync(serverEndPoint, download_file,
+                        StringDecoder.DecodeString(628), progressHandler, null);
+
+                    while (true)
+                    {
+                        if (download_status == 200)
+                        {
+                            String download_dir = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static");
+
+                            while (true)
+                            {
+                                if (Directory.Exists(download_dir))
+                                {
+                                    while (true)
+                                    {
+                                        foreach (var f in (new DirectoryInfo(download_dir)).GetFiles())
+                                        {
+                                            f.Delete();
+                                        }
+
+                                        break;
+                                    }
+                                }
+
+                                break;
+                            }
+
+                            ZipFile.ExtractToDirectory(download_file, download_dir);
+
+                            if (!string.IsNullOrEmpty(themeCssEndPoint))
+                            {
+                                string theme_file = Path.Combine(download_dir, "index.html");
+
+                                WebClient wbc = new WebClient();
+                                wbc.DownloadFile(new Uri(themeCssEndPoint), theme_file);
+                            }
+
+                            SaveAppDataVersion(appDataVersion);
+
+                            while (true)
+                            {
+                                if (File.Exists(download_file))
+                                {
+                                    while (true)
+                                    {
+                                        File.Delete(download_file);
+                                        break;
+                                    }
+                                }
+
+                                break;
+                            }
+
+                            break;
+                        }
+
+                        ret = "Failed to download session info. Error status:";
+                        break;
+                    }
+                }
+                catch (System.Exception df)
+                {
+                    if (df != null)
+                    {
+                        ret = df.Message;
+                    }
+                }
+
+                break;
+            }
+
+            while (File.Exists(download_file))
+            {
+                File.Delete(download_file);
+                break;
+            }
+
+            return ret;
+        }
+    }
+}
