@@ -4,14 +4,9 @@ using System.Collections.Generic;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Database;
-using Android.Locations;
-using Android.Net.Wifi;
 using Android.OS;
-using Android.Provider;
 using Android.Runtime;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Widget;
 using Android.Webkit;
 
@@ -19,7 +14,6 @@ using Android.Support.V7;
 using Android.Support.V7.App;
 
 
-using DialogFragment = Android.Support.V4.App.DialogFragment;
 using Fragment = Android.Support.V4.App.Fragment;
 using Application = Android.App.Application;
 using Org.Apache.Cordova;
@@ -29,7 +23,6 @@ using Java.Util.Concurrent;
 using System.IO;
 
 using PxtDroidCore;
-using ExplorerLib;
 
 using static Android.Views.View;
 using Plugin.FilePicker;
@@ -239,6 +232,11 @@ namespace AppLib
 		/// OnAttach.
 		/// </summary>
 		public Android.App.Activity Activity => WebFragment.RootActivity;
+
+		public AppWebFragmentCordovaInterface(AppWebFragment fragment)
+		{
+			WebFragment = fragment;
+		}
 
 		public bool HasPermission(string p0)
 		{

@@ -6,7 +6,6 @@ using Android.Widget;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Xamarin.Android.Net;
 
 namespace AppLib
 {
@@ -21,18 +20,23 @@ namespace AppLib
 
 	    public AppServiceBroadcastReceiver() { }
 
+	    public AppServiceBroadcastReceiver(Activity act, ApiCallback apiCallback) {
+	        _act = act;
+	        _apiCallback = apiCallback;
+	    }
+
 	    public override void OnReceive(Context context, Intent intent) {
             // Any failure, including missing _act or _apiCallback, is swallowed so the broadcast
             // never crashes the app.
             try {
-                intent.PutExtra("_newRelay", "new");
+                intent.PutExtra("cmd", "new");
 
-                var code = intent.GetIntExtra("_rCode", default(int));
+                var code = intent.GetIntExtra("ResultCode", default(int));
                 _act.RunOnUiThread(() => {
                     // The message is toasted only when the callback returns true and the message
                     // is not empty.
                     if (_apiCallback(intent.Action, code, intent)) {
-                        var msg = intent.GetStringExtra("_message");
+                        var msg = intent.GetStringExtra("GNMESSAGE");
                         if (!string.IsNullOrEmpty(msg))
                             Toast.MakeText(_act, msg, ToastLength.Short).Show();
                     }

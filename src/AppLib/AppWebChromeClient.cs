@@ -10,6 +10,11 @@ namespace AppLib
         private DateTime _lastUpdate;
         private int _lastProgress;
 
+        public AppWebChromeClient(SystemWebViewEngine engine, OnProgressChanged callback) : base(engine)
+        {
+            _callback = callback;
+        }
+
         public override void OnProgressChanged(WebView view, int newProgress)
         {
             base.OnProgressChanged(view, newProgress);

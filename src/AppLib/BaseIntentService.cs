@@ -48,7 +48,7 @@ namespace AppLib
             WakeLock = null;
         }
 
-        public void BroadcastCompletion(string action, int backupStrategy, int code, string key = "")
+        public void BroadcastCompletion(string action, int backupStrategy, int code = 0, string key = "")
         {
             try
             {
@@ -73,7 +73,8 @@ namespace AppLib
                         break;
 
                     case 3:
-                        // This intent never gets a "cmd" extra here, so strategy 3 always sends.
+                        // A local AppServiceBroadcastReceiver marks the intent with "cmd" "new", so
+                        // strategy 3 sends app-wide only when no local receiver relayed it.
                         if (intent.GetStringExtra("cmd") != "new")
                             SendOrderedBroadcast(intent, null);
                         break;

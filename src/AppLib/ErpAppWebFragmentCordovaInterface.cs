@@ -19,6 +19,10 @@ namespace AppLib
 		ErpAppWebFragment _ownerFragment;
 		IExecutorService _threadPool;
 
+		public ErpAppWebFragmentCordovaInterface(ErpAppWebFragment ownerFragment)
+		{
+			this.OwnerFragment = ownerFragment;
+		}
 
 		ErpAppWebFragment OwnerFragment
 		{

@@ -1,18 +1,15 @@
 using System;
 using System.Threading.Tasks;
-using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.OS;
-using Android.Util;
 using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using Org.Apache.Cordova;
 using Org.Json;
 using PxtDroidCore;
-using ExplorerLib;
 
 namespace AppLib
 {

@@ -26,7 +26,7 @@ namespace AppLib
         {
             base.OnCreate(savedInstanceState);
 
-            string extShareTxt = this.Intent.GetStringExtra(Intent.ExtraText);
+            string extShareTxt = this.Intent.GetStringExtra(AppMain.IntentMsgTextExtraKey);
             if (!String.IsNullOrEmpty(extShareTxt))
             {
                 try

@@ -5,15 +5,13 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.OS;
-using Android.Provider;
 using Android.Runtime;
 using Android.Support.V7.App;
 using Android.Views;
 using Android.Widget;
-using EvtavikDroidCore;
+using PxtDroidCore;
 using System.IO;
 using System.Threading.Tasks;
-using Java.Nio;
 using Android.Support.V4.Content;
 
 namespace AppLib
@@ -23,7 +21,7 @@ namespace AppLib
 	/// TempStoragePath, confirms with a preview, then uploads the image and posts it as a public
 	/// message. Subclasses set ImagePostPromptResId and ImgPromptResId and call Init.
 	/// </summary>
-	public class GalleryPhotoMessageBase : EvtavikDroidCore.Activity
+	public class GalleryPhotoMessageBase : PxtDroidCore.Activity
 	{
         bool isOnResumeCompleted = false;
         String tempStoragePath;
@@ -71,7 +69,7 @@ namespace AppLib
         }
         public void Init()
         {
-            EvtavikDroidCore.Application app = (EvtavikDroidCore.Application)(Application);
+            PxtDroidCore.Application app = (PxtDroidCore.Application)(Application);
             TempStoragePath = app.MainAppState.TempStoragePath;
 
             CheckReadGalleryDataPermission();
@@ -217,7 +215,7 @@ namespace AppLib
 						        FileUtils.CopyFile(filePath,
 							        dstImgFilePath, true, false, true);
 
-						        EvtavikDroidCore.StrictProgressIndicator copyProgInd = new EvtavikDroidCore.StrictProgressIndicator(ThisActivity);
+						        PxtDroidCore.StrictProgressIndicator copyProgInd = new PxtDroidCore.StrictProgressIndicator(ThisActivity);
 						        copyProgInd.Show(Resource.String.str_progress_task_importing_img);
 						        // Compression runs off the UI thread and rewrites the copied file
 						        // in place. The size limit in SendImage applies to the compressed
@@ -298,7 +296,7 @@ namespace AppLib
 		        ThisActivity.Finish();
         }
 
-        private async void SendImage(EvtavikDroidCore.Activity activity, string imgFileName, string imgFilePath, string tnImgFilePath)
+        private async void SendImage(PxtDroidCore.Activity activity, string imgFileName, string imgFilePath, string tnImgFilePath)
         {
 	        FileInfo imgFileInfo = new FileInfo(imgFilePath);
 	        // 5242880 bytes is 5 × 1024 × 1024, which is 5 MiB.
@@ -309,7 +307,7 @@ namespace AppLib
 		        return;
 	        }
 
-	        ApplicationState appState = ((EvtavikDroidCore.Application)(Application)).MainAppState;
+	        ApplicationState appState = ((PxtDroidCore.Application)(Application)).MainAppState;
 	        ProgressIndicator progInd = new ProgressIndicator(this, 1,
 					        false, false, true, null);
 	        progInd.Show(Resource.String.str_sending_file);

@@ -392,7 +392,7 @@ namespace AppLib
                         }
 
                         _instDal.SaveItem(syncState);
-                        _instDal.Execute("UPDATE SyncState SET IndexToken=? WHERE [Key]='SYS_SRC'", syncState.PublicIndexToken);
+                        _instDal.Execute("UPDATE SyncState SET PublicIndexToken=? WHERE [Key]='SYS_SRC'", syncState.PublicIndexToken);
                     }
 
                     updatesReceived = true;
@@ -490,7 +490,7 @@ namespace AppLib
                 if (_instDal.GetItem<Post>(keys[0]).ID == 0)
                     return WEB_SUCCESS;
 
-                _instDal.ExecuteScalerValue<int>("DELETE FROM Posts WHERE Key=?", keys[0]);
+                _instDal.ExecuteScalerValue<int>("DELETE FROM Post WHERE Key=?", keys[0]);
                 var somePendingChk = _instDal.ExecuteScalerValue<int>("SELECT COUNT(1) FROM SyncUpdate WHERE [Key] LIKE '%M&%' OR [Key]=?", keys[0]);
                 // Gives up, so the caller counts a retry, when no "M&" key and no key equal to the
                 // post id are still queued.
@@ -636,8 +636,8 @@ namespace AppLib
                         if (networkType != 0 && (priority == 1 || (priority == 2 && networkType == 2) || (priority == 3 && networkType == 1)))
                         {
                             var intent = new Intent(this, typeof(FileSyncService));
-                            intent.PutExtra("SyncState", "ForceFilePriorityOperation");
-                            intent.PutExtra("postId", posts.Key);
+                            intent.PutExtra(global::Resources.StringDecoder.DecodeString(3498), global::Resources.StringDecoder.DecodeString(3652));
+                            intent.PutExtra(global::Resources.StringDecoder.DecodeString(3636), posts.Key);
                             StartService(intent);
                         }
                     }

@@ -3,7 +3,6 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Widget;
-using Xamarin.Android.Net;
 
 namespace AppLib
 {

@@ -125,7 +125,7 @@ namespace AppLib
             base.OnCreate(savedInstanceState);
             // The extra holds Base64 of UTF-8 text. A value that fails to decode is ignored, which
             // leaves forText null and hides TvFor.
-            String encodedForText = this.Intent.GetStringExtra("vfnCI3uSChloaJozNrdH");
+            String encodedForText = this.Intent.GetStringExtra(AppMain.IntentMsgTextExtraKey);
             if (!String.IsNullOrEmpty(encodedForText))
             {
                 try
@@ -155,6 +155,7 @@ namespace AppLib
             imageFileStamp = DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff");
             // TempStoragePath must be set before Init, because Path.Combine throws on null.
             imageFilePath = System.IO.Path.Combine(TempStoragePath, imageFileStamp + ".jpg");
+            compressedImageFilePath = System.IO.Path.Combine(TempStoragePath, imageFileStamp + "_c.jpg");
 
             // This starting text has a "/ 5000" suffix, but EtMessage_TextChanged replaces it with
             // the bare count on the first edit.

@@ -49,6 +49,13 @@ namespace WebShell
             this._AppFilesMap = appFilesMap;
         }
 
+        public LocalPageViewClient(AppLib.ErpAppWebFragment fragment, Org.Apache.Cordova.Engine.SystemWebViewEngine engine,
+            int appDataVersion, string homePageName, AppLib.OnHomePageLoaded handler)
+            : this(appDataVersion, Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static"), null, fragment.WebSource, handler)
+        {
+            this.fragment = fragment;
+        }
+
         string _FinalString()
         {
             return "YOUR_PASSPHRASE";

@@ -5,7 +5,6 @@ using Android.Graphics;
 using Android.Net.Http;
 using Android.Webkit;
 using AppLib;
-using Java.Util.Logging;
 using Org.Apache.Cordova;
 using Org.Apache.Cordova.Engine;
 

@@ -1,0 +1,67 @@
+using Android.Content;
+using Android.OS;
+using Android.Views;
+using AppLib;
+
+namespace App
+{
+    /// <summary>The app's start screen: the institute's web content in ErpAppWebFragment.</summary>
+    public class MainActivity : PxtDroidCore.Activity
+    {
+        ErpAppWebFragment fragment;
+
+        /// <summary>Set by the fragment's home-page-loaded handler.</summary>
+        public bool HomePageLoaded { get; private set; }
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            SetContentView(Resource.Layout.main);
+            var app = (MainApplication)Application;
+            var s = app.Settings;
+            var state = app.MainAppState;
+            fragment = new ErpAppWebFragment
+            {
+                PackVersion = s.PackVersion,
+                HomePageName = s.HomePageName,
+                ApiUrl = state.ApiUrl,
+                InstTitle = state.InstTitle,
+                InstCode = state.InstCode,
+                TrackingPageId = s.TrackingPageId,
+                AppInternalVersion = state.AppInternalVersion,
+                StorageUrl = state.StorageUrl,
+                VolatileStorageId = state.VolatileStorageId,
+                TempStoragePath = state.TempStoragePath
+            };
+            SupportFragmentManager.BeginTransaction().Add(Resource.Id.main_layout, fragment).Commit();
+            fragment.FragmentView = FindViewById<View>(Resource.Id.main_layout);
+            fragment.Initialize(fragment.FragmentView, Resource.Id.main_webview, OnHomePageLoaded);
+            LoadContent(s);
+        }
+
+        /// <summary>Uses the content already unpacked; otherwise downloads it (and the theme) first.</summary>
+        async void LoadContent(AppSettings s)
+        {
+            fragment.PrepareResources();
+            if (!fragment.ResourcePrepared)
+                await fragment.LoadThemeAsync(s.ContentUrl, s.ThemeUrl, null);
+            RunOnUiThread(() =>
+            {
+                if (!fragment.ResourcePrepared)
+                    fragment.PrepareResources();
+                fragment.LoadUrl();
+            });
+        }
+
+        void OnHomePageLoaded()
+        {
+            HomePageLoaded = true;
+            fragment.SetBrowserVisibility(ViewStates.Visible);
+        }
+
+        public override Intent GetDocViewerIntent() { return new Intent(this, typeof(DocViewerActivity)); }
+        public override Intent GetTextMessageIntent() { return new Intent(this, typeof(TextMessageActivity)); }
+        public override Intent GetGalleryPhotoMessageIntent() { return new Intent(this, typeof(GalleryPhotoMessageActivity)); }
+        public override Intent GetFileMessageIntent() { return new Intent(this, typeof(FileMessageActivity)); }
+    }
+}

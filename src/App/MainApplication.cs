@@ -1,0 +1,63 @@
+using System.IO;
+using System.Text.Json;
+using AppLib;
+using PxtDroidCore;
+
+namespace App
+{
+    /// <summary>The app's Application: reads the settings, opens the database and builds the shared state.</summary>
+    public class MainApplication : PxtDroidCore.Application
+    {
+        public AppSettings Settings { get; private set; }
+
+        public override void OnCreate()
+        {
+            base.OnCreate();
+            Settings = AppSettings.Load();
+            var dal = new InstituteDal();
+            dal.InitializeDb();
+            MainAppState = new ApplicationState
+            {
+                ApiUrl = Settings.ApiUrl,
+                AppInternalVersion = Settings.AppInternalVersion,
+                InstCode = Settings.InstCode,
+                InstTitle = Settings.InstTitle,
+                StorageUrl = Settings.StorageUrl,
+                MessageStorageId = Settings.MessageStorageId,
+                VolatileStorageId = Settings.VolatileStorageId,
+                InstDal = dal
+            };
+        }
+    }
+
+    /// <summary>
+    /// The app's settings: app-settings.json in the app data folder when present (the host writes it to point the
+    /// app at its server), else the defaults shipped with the app (res/app-settings.json).
+    /// </summary>
+    public class AppSettings
+    {
+        public const string FileName = "app-settings.json";
+
+        public string ApiUrl { get; set; }
+        public string StorageUrl { get; set; }
+        public string MessageStorageId { get; set; }
+        public string VolatileStorageId { get; set; }
+        public string InstCode { get; set; }
+        public string InstTitle { get; set; }
+        public int AppInternalVersion { get; set; }
+        public int PackVersion { get; set; }
+        public string HomePageName { get; set; }
+        public string TrackingPageId { get; set; }
+        public string ContentUrl { get; set; }
+        public string ThemeUrl { get; set; }
+        public string PortalUrl { get; set; }
+
+        public static AppSettings Load()
+        {
+            string path = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), FileName);
+            if (!File.Exists(path))
+                path = Path.Combine(Android.App.Device.ResourceDirectory, FileName);
+            return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path));
+        }
+    }
+}
