@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Android.Content;
 using AppLib;
 using PxtDroidCore;
 
@@ -13,7 +14,7 @@ namespace App
         public override void OnCreate()
         {
             base.OnCreate();
-            Settings = AppSettings.Load();
+            Settings = AppSettings.Load(this);
             var dal = new InstituteDal();
             dal.InitializeDb();
             MainAppState = new ApplicationState
@@ -32,7 +33,7 @@ namespace App
 
     /// <summary>
     /// The app's settings: app-settings.json in the app data folder when present (the host writes it to point the
-    /// app at its server), else the defaults shipped with the app (res/app-settings.json).
+    /// app at its server), else the defaults shipped with the app as an asset (src/Assets/app-settings.json).
     /// </summary>
     public class AppSettings
     {
@@ -52,12 +53,11 @@ namespace App
         public string ThemeUrl { get; set; }
         public string PortalUrl { get; set; }
 
-        public static AppSettings Load()
+        public static AppSettings Load(Context context)
         {
             string path = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), FileName);
-            if (!File.Exists(path))
-                path = Path.Combine(Android.App.Device.ResourceDirectory, FileName);
-            return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path));
+            using (var stream = File.Exists(path) ? File.OpenRead(path) : context.Assets.Open(FileName))
+                return JsonSerializer.Deserialize<AppSettings>(stream);
         }
     }
 }

@@ -6,10 +6,10 @@ namespace PxtDroidCore
 {
     public static class FileUtils
     {
-        /// <summary>The app's private data folder (the personal folder, as on Android).</summary>
+        /// <summary>The app's private data folder (the personal folder, as on Android), created when missing.</summary>
         public static string GetAppDataDirectoryPath()
         {
-            return Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            return Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
         }
 
         /// <summary>Puts a .nomedia file in the folder so media scanners skip it.</summary>

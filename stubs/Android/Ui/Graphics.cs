@@ -183,11 +183,9 @@ namespace Android.Graphics.Drawables
         public override void Draw(Canvas canvas)
         {
             if (tileX == null) { base.Draw(canvas); return; }
-            using (var paint = new SKPaint { IsAntialias = true })
-            {
-                paint.Shader = SKShader.CreateBitmap(Image.Sk, Shader.ToSK(tileX.Value), Shader.ToSK(tileY.Value));
+            using (var shader = SKShader.CreateBitmap(Image.Sk, Shader.ToSK(tileX.Value), Shader.ToSK(tileY.Value)))
+            using (var paint = new SKPaint { IsAntialias = true, Shader = shader })
                 canvas.Sk.DrawRect(Bounds.Sk, paint);
-            }
         }
     }
 

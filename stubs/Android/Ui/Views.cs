@@ -41,7 +41,6 @@ namespace Android.Views
     public class View
     {
         View focused;   // kept on the root of a tree: the view of that window that has focus
-        bool attached;
 
         public View(Context context) { }
 
@@ -54,7 +53,7 @@ namespace Android.Views
         public event EventHandler Click;
 
         /// <summary>The token of the window the view is attached to; null while it is not attached.</summary>
-        public object WindowToken => attached ? Root : null;
+        public object WindowToken => IsAttached ? Root : null;
 
         View Root { get { View v = this; while (v.Parent != null) v = v.Parent; return v; } }
 
@@ -98,12 +97,12 @@ namespace Android.Views
 
         internal virtual void DispatchAttachedToWindow()
         {
-            if (attached) return;
-            attached = true;
+            if (IsAttached) return;
+            IsAttached = true;
             OnAttachedToWindow();
         }
 
-        internal bool IsAttached => attached;
+        internal bool IsAttached { get; private set; }
 
         public void Invalidate() { }
 
