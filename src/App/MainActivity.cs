@@ -9,6 +9,7 @@ namespace App
     public class MainActivity : PxtDroidCore.Activity
     {
         ErpAppWebFragment fragment;
+        AppServiceBroadcastReceiver serviceReceiver;
 
         /// <summary>Set by the fragment's home-page-loaded handler.</summary>
         public bool HomePageLoaded { get; private set; }
@@ -20,7 +21,7 @@ namespace App
             var app = (MainApplication)Application;
             var s = app.Settings;
             var state = app.MainAppState;
-            fragment = new ErpAppWebFragment
+            fragment = new MainFragment
             {
                 PackVersion = s.PackVersion,
                 HomePageName = s.HomePageName,
@@ -53,10 +54,32 @@ namespace App
             });
         }
 
+        /// <summary>While shown, the services' messages for the user (server commands, unread count) are toasted.</summary>
+        protected override void OnResume()
+        {
+            base.OnResume();
+            serviceReceiver = new AppServiceBroadcastReceiver(this, (action, code, intent) => true);
+            var filter = new IntentFilter("MSGISERVERCOMMAND");
+            filter.AddAction("MSGIUNREADMSGCOUNT");
+            RegisterReceiver(serviceReceiver, filter);
+        }
+
+        protected override void OnPause()
+        {
+            UnregisterReceiver(serviceReceiver);
+            base.OnPause();
+        }
+
         void OnHomePageLoaded()
         {
-            HomePageLoaded = true;
             fragment.SetBrowserVisibility(ViewStates.Visible);
+            HomePageLoaded = true;
+        }
+
+        /// <summary>The page's callAlert closes the app.</summary>
+        class MainFragment : ErpAppWebFragment
+        {
+            public override void InitExit() { RootActivity.Finish(); }
         }
 
         public override Intent GetDocViewerIntent() { return new Intent(this, typeof(DocViewerActivity)); }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
@@ -10,6 +11,7 @@ namespace App
     {
         PortalFragment fragment;
 
+        public AppWebFragment Fragment => fragment;
         public int Progress { get; private set; }
         public string StartedUrl { get; private set; }
         public string FinishedUrl { get; private set; }
@@ -18,7 +20,7 @@ namespace App
         {
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.web);
-            fragment = new PortalFragment { AppUrl = ((MainApplication)Application).Settings.PortalUrl };
+            fragment = new PortalFragment { AppUrl = ((MainApplication)Application).Settings.PortalUrl, WhiteListedUrls = new List<string>() };
             SupportFragmentManager.BeginTransaction().Add(Resource.Id.web_layout, fragment).Commit();
             fragment.FragmentView = FindViewById<View>(Resource.Id.web_layout);
             fragment.Initialize(fragment.FragmentView, Resource.Id.web_webview,

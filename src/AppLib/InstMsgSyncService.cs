@@ -210,6 +210,9 @@ namespace AppLib
                 // Fails only if both URLs are still empty, so one list can sync without the other.
                 if (string.IsNullOrEmpty(url) && string.IsNullOrEmpty(urlPublic))
                     return 2;
+
+                syncState.Source = url;
+                syncState.PublicSource = urlPublic;
             }
 
             // Each URL gets its query string started here, so later parts are appended with '&'.
@@ -941,7 +944,8 @@ namespace AppLib
                             var contentLength = webResponse.ContentLength;
                             using (var responseStream = webResponse.GetResponseStream())
                             {
-                                responseStream.ReadTimeout = 20000;
+                                if (responseStream.CanTimeout)
+                                    responseStream.ReadTimeout = 20000;
                                 using (var fs = File.Create(tmpPath))
                                 {
                                     var buffer = new byte[4096];

@@ -24,7 +24,7 @@ namespace AppLib
                     var bcReceiver = new ComponentName(context, Java.Lang.Class.FromType(typeof(InternetChangeBCReceiver)));
                     context.PackageManager.SetComponentEnabledSetting(bcReceiver, ComponentEnabledState.Disabled,
                         ComponentEnableOption.DontKillApp);
-                    var serviceIntent = new Intent(context, typeof(InstMsgSyncService)).PutExtra("_id", "sync");
+                    var serviceIntent = new Intent(context, typeof(InstMsgSyncService)).PutExtra("_id", "sync").PutExtra("EventType", "INTERNETCONNECTIONCHANGED");
                     context.StartService(serviceIntent);
                 }
             }

@@ -116,7 +116,7 @@ namespace WebShell
             if (!v.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
                 return null;
 
-            string fileName = new Uri(v).AbsolutePath;
+            string fileName = new Uri(v.Substring("exApp:".Length)).AbsolutePath;
 
             byte[] buffer = null;
 

@@ -9,6 +9,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ApiServer
@@ -34,6 +35,7 @@ namespace ApiServer
         private readonly Dictionary<string, byte[]> _content = new Dictionary<string, byte[]>();
         private HttpListener _listener;
         private long _seq;
+        private int _requests;
 
         /// <summary>When set, API requests must carry this institute code.</summary>
         public string InstCode { get; set; }
@@ -42,6 +44,8 @@ namespace ApiServer
         /// <summary>The server's clock (UTC); stamps of events and base indexes come from it.</summary>
         public Func<DateTime> Clock { get; set; } = () => DateTime.UtcNow;
         public List<ReceivedMessage> Received { get; } = new List<ReceivedMessage>();
+        /// <summary>How many HTTP requests the server has answered.</summary>
+        public int RequestCount => Volatile.Read(ref _requests);
 
         public int Port { get; private set; }
         public string BaseUrl => "http://127.0.0.1:" + Port + "/";
@@ -115,10 +119,17 @@ namespace ApiServer
                 AddContentFile(Path.GetRelativePath(dir, f), File.ReadAllBytes(f));
         }
 
-        /// <summary>Posts a text message to a user (mobileNo) or to the public list (null); returns its id.</summary>
-        public string PostMessage(string mobileNo, string text, string from = "", DateTime? at = null, string fromUser = "")
+        /// <summary>Posts a text message to a user (mobileNo) or to the public list (null); returns its id.
+        /// The text is sent base64-encoded, or as it is when plain.</summary>
+        public string PostMessage(string mobileNo, string text, string from = "", DateTime? at = null, string fromUser = "", bool plain = false)
         {
-            return AddMessage(mobileNo, Utc(at), Body("M", text, from, fromUser));
+            var body = Body("M", text, from, fromUser);
+            if (plain)
+            {
+                body["txte"] = "";
+                body["txt"] = text ?? "";
+            }
+            return AddMessage(mobileNo, Utc(at), body);
         }
 
         /// <summary>Posts a file message: the data is stored as a resource; returns the message id.</summary>
@@ -159,7 +170,7 @@ namespace ApiServer
             lock (_lock) _urlOwners.Clear();
         }
 
-        /// <summary>Reads users, messages, resources and the theme from a data file (see sample-data.json).</summary>
+        /// <summary>Reads users, messages, S-RID commands, resources and the theme from a data file (see sample-data.json).</summary>
         public void LoadData(string file)
         {
             var root = JsonNode.Parse(File.ReadAllText(file));
@@ -174,10 +185,13 @@ namespace ApiServer
                 var at = m["at"] == null ? (DateTime?)null : DateTime.Parse((string)m["at"]).ToUniversalTime();
                 string to = (string)m["to"], text = (string)m["text"] ?? "", from = (string)m["from"] ?? "", fileName = (string)m["file"];
                 if (fileName == null)
-                    PostMessage(to, text, from, at);
+                    PostMessage(to, text, from, at, "", (bool?)m["plain"] ?? false);
                 else
                     PostFile(to, fileName, Convert.FromBase64String((string)m["dataB64"] ?? ""), text, from, at);
             }
+            foreach (var c in root["commands"]?.AsArray() ?? new JsonArray())
+                PostServerCommand((string)c["to"], (string)c["message"], (string)c["command"],
+                    c["at"] == null ? (DateTime?)null : DateTime.Parse((string)c["at"]).ToUniversalTime());
         }
 
         private DateTime Utc(DateTime? at) => at == null ? Clock() : at.Value.Kind == DateTimeKind.Local ? at.Value.ToUniversalTime() : at.Value;
@@ -219,6 +233,7 @@ namespace ApiServer
         {
             int status;
             byte[] data = null;
+            Interlocked.Increment(ref _requests);
             var type = "application/json; charset=utf-8";
             try
             {
@@ -296,7 +311,8 @@ namespace ApiServer
                         return (200, answer);
                     }
                     case "getbaseindex":
-                        return (200, new JsonObject { ["bi"] = Clock().ToString("yyyyMMddHHmm") });
+                        // A new device's lists start at the oldest event held, so its first sync gets all of them.
+                        return (200, new JsonObject { ["bi"] = _events.Select(e => e.Stamp).DefaultIfEmpty(Clock().ToString("yyyyMMddHHmm")).Min(StringComparer.Ordinal) });
                     case "createmsgresource":
                     {
                         var b64 = (string)req["b64Data"];

@@ -257,6 +257,8 @@ namespace Android.App
         public Context Context { get; }
         public bool IsShowing { get; private set; }
 
+        public T FindViewById<T>(int id) where T : View { return ContentView?.FindViewById<T>(id); }
+
         public virtual void Show()
         {
             lock (Device.UiLock)

@@ -188,6 +188,8 @@ namespace Android.Widget
 
         public Spinner(Context context) : base(context) { }
 
+        public int SelectedItemPosition => selected;
+
         public ArrayAdapter Adapter
         {
             get => adapter;

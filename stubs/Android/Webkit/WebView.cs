@@ -1,6 +1,7 @@
 // Stand-in for Android's web view (Android.Webkit.WebView, WebSettings, CookieManager). LoadUrl runs the client's
 // page-started, intercept and page-finished calls and the chrome client's progress; a page nobody intercepts is
-// fetched for real with HttpClient when its URL is http(s). The host taps links through NavigateFromPage.
+// fetched for real with HttpClient when its URL is http(s), read from the app's assets for file:///android_asset/.
+// The host taps links through NavigateFromPage.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,8 @@ namespace Android.Webkit
         bool stopped;
         SslPolicyErrors sslErrors;
         internal int FetchTimeoutMs = 30000;
+        // The app's assets, as Android serves them to a web view.
+        const string AssetPrefix = "file:///android_asset/";
 
         public WebView(Context context) : base(context)
         {
@@ -106,6 +109,11 @@ namespace Android.Webkit
                     response.Data?.CopyTo(ms);
                     CurrentContent = ms.ToArray();
                 }
+            }
+            else if (url.StartsWith(AssetPrefix, StringComparison.Ordinal))
+            {
+                try { CurrentContent = File.ReadAllBytes(Path.Combine(Android.App.Device.AssetsDirectory, url.Substring(AssetPrefix.Length))); }
+                catch (IOException e) { client?.OnReceivedError(this, new ResourceRequest(url), new WebResourceError(e.Message)); }
             }
             else if (url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
                      url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
