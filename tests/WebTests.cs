@@ -179,7 +179,7 @@ namespace Tests
             var web = LaunchWeb();
             web.Fragment.LoadUrl(dead);
             Assert.Contains("Cannot load page: " + dead, Device.Toasts);
-            Assert.False(View(web, Resource.Id.web_webview).RaiseSslError(host.Server.BaseUrl));
+            Assert.True(View(web, Resource.Id.web_webview).RaiseSslError(host.Server.BaseUrl), "certificate error not cancelled");
         }
 
         // Local-content shell (MainActivity + ErpAppWebFragment + LocalPageViewClient)

@@ -20,7 +20,6 @@ namespace Android.Content
         public const string ClipboardService = "clipboard";
         public const string PowerService = "power";
 
-        public virtual Context ApplicationContext => Device.Application;
         public virtual Android.Content.Res.Resources Resources => Device.Resources;
         public Android.Content.Res.AssetManager Assets => Device.Assets;
         public PackageManager PackageManager => Device.PackageManager;
@@ -78,10 +77,8 @@ namespace Android.Content
     public class Intent : Java.Lang.Object
     {
         public const string ActionView = "android.intent.action.VIEW";
-        public const string ActionSend = "android.intent.action.SEND";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
         public const string ActionChooser = "android.intent.action.CHOOSER";
-        public const string ExtraText = "android.intent.extra.TEXT";
         public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
 
@@ -127,10 +124,8 @@ namespace Android.Content
         public Intent PutExtra(string name, long value) { return Put(name, value); }
         public Intent PutExtra(string name, bool value) { return Put(name, value); }
 
-        public bool HasExtra(string name) { lock (extras) return extras.ContainsKey(name); }
         public string GetStringExtra(string name) { return Extra(name) as string; }
         public int GetIntExtra(string name, int defaultValue) { return Extra(name) is int v ? v : defaultValue; }
-        public bool GetBooleanExtra(string name, bool defaultValue) { return Extra(name) is bool v ? v : defaultValue; }
 
         // "action data extras", as the device prints a started intent.
         public override string ToString()

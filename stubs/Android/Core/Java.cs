@@ -35,7 +35,6 @@ namespace Java.Lang
 
         public Boolean(bool value) { this.value = value; }
 
-        public bool BooleanValue() { return value; }
 
         public static explicit operator Boolean(bool value) { return new Boolean(value); }
 

@@ -166,24 +166,12 @@ namespace Android.Views.InputMethods
     [Flags]
     public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1, NotAlways = 2 }
 
-    [Flags]
-    public enum ShowFlags { Implicit = 1, Forced = 2 }
-
+    // The device has no soft keyboard on screen, so hiding it changes nothing (Android then answers false).
     public sealed class InputMethodManager : Java.Lang.Object
     {
-        bool shown;
-
-        public bool ShowSoftInput(Android.Views.View view, ShowFlags flags)
-        {
-            shown = true;
-            return true;
-        }
-
         public bool HideSoftInputFromWindow(object windowToken, HideSoftInputFlags flags)
         {
-            bool was = shown;
-            shown = false;
-            return was;
+            return false;
         }
     }
 }

@@ -17,16 +17,6 @@ namespace Android.Graphics
         public Color(int r, int g, int b) : this(r, g, b, 255) { }
         public Color(int r, int g, int b, int a) { argb = (uint)((a & 255) << 24 | (r & 255) << 16 | (g & 255) << 8 | (b & 255)); }
 
-        /// <summary>Parses "#RRGGBB" or "#AARRGGBB".</summary>
-        public static Color ParseColor(string colorString)
-        {
-            string s = (colorString ?? "").Trim();
-            if (s.StartsWith("#") && (s.Length == 7 || s.Length == 9)
-                && uint.TryParse(s.Substring(1), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out uint v))
-                return new Color((int)(s.Length == 7 ? v | 0xFF000000 : v));
-            throw new ArgumentException("Unknown color: " + colorString);
-        }
-
         public static Color Black => new Color(0, 0, 0);
         public static Color White => new Color(255, 255, 255);
         public static Color Gray => new Color(0x88, 0x88, 0x88);

@@ -67,8 +67,6 @@ namespace Android.Views
 
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 
-        bool IsFocused => Root.focused == this;
-
         /// <summary>Moves the focus of the view's window here; the view that had it is told it lost it.</summary>
         public bool RequestFocus()
         {
@@ -79,13 +77,6 @@ namespace Android.Views
             old?.OnFocusChanged(false, FocusSearchDirection.Down, null);
             OnFocusChanged(true, FocusSearchDirection.Down, null);
             return true;
-        }
-
-        public void ClearFocus()
-        {
-            if (!IsFocused) return;
-            Root.focused = null;
-            OnFocusChanged(false, FocusSearchDirection.Down, null);
         }
 
         protected virtual void OnFocusChanged(bool gainFocus, FocusSearchDirection direction, Android.Graphics.Rect previouslyFocusedRect) { }
@@ -122,9 +113,7 @@ namespace Android.Views
 
         public ViewGroup(Context context) : base(context) { }
 
-        public int ChildCount => children.Count;
 
-        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
         public void AddView(View child)
         {

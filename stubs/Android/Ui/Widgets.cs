@@ -141,14 +141,6 @@ namespace Android.Widget
         public SeekBar(Context context) : base(context) { }
 
         public event EventHandler<StopTrackingTouchEventArgs> StopTrackingTouch;
-
-        /// <summary>What a user's drag does: moves the thumb to progress and lifts the finger.</summary>
-        public void PerformSlide(int progress)
-        {
-            if (!Enabled) return;
-            Progress = progress;
-            StopTrackingTouch?.Invoke(this, new StopTrackingTouchEventArgs(this));
-        }
     }
 
     public class ArrayAdapter

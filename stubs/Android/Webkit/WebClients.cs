@@ -53,12 +53,10 @@ namespace Android.Webkit
         public string Description { get; }
     }
 
-    // Host side: Proceeded/Cancelled tell what the client decided.
+    // Host side: Cancelled tells what the client decided.
     public class SslErrorHandler
     {
-        public bool Proceeded { get; private set; }
         public bool Cancelled { get; private set; }
-        public void Proceed() { Proceeded = true; }
         public void Cancel() { Cancelled = true; }
     }
 }
@@ -67,7 +65,7 @@ namespace Android.Net.Http
 {
     public class SslError
     {
-        public const int SslIdmismatch = 2, SslUntrusted = 3, SslInvalid = 5;
+        public const int SslUntrusted = 3;
 
         public SslError(int primaryError, string url)
         {

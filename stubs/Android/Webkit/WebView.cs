@@ -82,12 +82,12 @@ namespace Android.Webkit
         }
 
         // Host side (also used by a real fetch): a certificate error on url goes to the client's OnReceivedSslError.
-        // Returns whether the client chose to proceed.
-        public bool RaiseSslError(string url, int primaryError = SslError.SslUntrusted)
+        // Returns whether the client cancelled the load.
+        public bool RaiseSslError(string url)
         {
             var handler = new SslErrorHandler();
-            if (client != null) client.OnReceivedSslError(this, handler, new SslError(primaryError, url));
-            return handler.Proceeded;
+            if (client != null) client.OnReceivedSslError(this, handler, new SslError(SslError.SslUntrusted, url));
+            return handler.Cancelled;
         }
 
         void Load(string url, bool record)
@@ -132,14 +132,11 @@ namespace Android.Webkit
                     sslErrors = SslPolicyErrors.None;
                     try
                     {
-                        CurrentContent = Get(url, false, cts.Token);
+                        CurrentContent = Get(url, cts.Token);
                     }
                     catch (HttpRequestException) when (sslErrors != SslPolicyErrors.None)
                     {
-                        var e = sslErrors;
-                        int primary = (e & SslPolicyErrors.RemoteCertificateNameMismatch) != 0 ? SslError.SslIdmismatch
-                            : (e & SslPolicyErrors.RemoteCertificateNotAvailable) != 0 ? SslError.SslInvalid : SslError.SslUntrusted;
-                        if (RaiseSslError(url, primary)) CurrentContent = Get(url, true, cts.Token);
+                        RaiseSslError(url);
                     }
                 }
                 catch (Exception e)
@@ -150,7 +147,7 @@ namespace Android.Webkit
             loading = null;
         }
 
-        byte[] Get(string url, bool trustAnyCertificate, CancellationToken token)
+        byte[] Get(string url, CancellationToken token)
         {
             var cookies = CookieManager.Instance;
             var handler = new HttpClientHandler
@@ -160,7 +157,7 @@ namespace Android.Webkit
                 ServerCertificateCustomValidationCallback = (m, c, ch, e) =>
                 {
                     sslErrors = e;
-                    return trustAnyCertificate || e == SslPolicyErrors.None;
+                    return e == SslPolicyErrors.None;
                 }
             };
             using (var http = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan })
