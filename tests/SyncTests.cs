@@ -183,8 +183,9 @@ namespace Tests
         }
 
         [Fact]
-        public void ClearProcessedMessagesRemovesTheirQueuedKeys()
+        public void ClearProcessedMessagesRemovesTheKeysItQueued()
         {
+            string post = server.PostMessage(Mobile, "Exam on Monday");
             server.PostServerCommand(Mobile, "Please update", "UPDATE");
             server.PostServerCommand(Mobile, "Pay the fees");
             server.PostServerCommand(Mobile, "See the office");
@@ -193,12 +194,9 @@ namespace Tests
             Assert.Equal(3, queued.Count);
             int before = heard.Of("MSGPROCSGSUCCESS").Count;
 
-            Start(new Intent(app, typeof(InstMsgSyncService)).PutExtra("command", "ClrPrcMsg").PutExtra("msgs", queued[0] + "," + queued[2]));
+            Start(new Intent(app, typeof(InstMsgSyncService)).PutExtra("command", "ClrPrcMsg").PutExtra("msgs", post + "," + queued[0] + "," + queued[2]));
 
-            var left = Queue().Select(q => q.Key).ToList();
-            Assert.Contains(queued[1], left);
-            Assert.DoesNotContain(queued[0], left);
-            Assert.DoesNotContain(queued[2], left);
+            Assert.Equal(queued.OrderBy(k => k), Queue().Select(q => q.Key).OrderBy(k => k));
             Assert.Equal(before + 1, heard.Of("MSGPROCSGSUCCESS").Count);
         }
 

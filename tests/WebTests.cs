@@ -74,6 +74,7 @@ namespace Tests
             Assert.Equal(portal, web.StartedUrl);
             Assert.Equal(portal, web.FinishedUrl);
             Assert.Equal(100, web.Progress);
+            Assert.Equal("<html><body>home</body></html>", Encoding.UTF8.GetString(view.CurrentContent));
             Assert.Equal(ViewStates.Visible, view.Visibility);
             Assert.True(view.Settings.JavaScriptEnabled);
             Assert.Equal("USERAGENTHERD", view.Settings.UserAgentString);
@@ -85,7 +86,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PortalLoadRefreshBackHistoryErrorPageAndExternalUrl()
+        public void PortalLoadRefreshBackKeyHistoryAndExternalUrl()
         {
             var web = LaunchWeb();
             var f = web.Fragment;
@@ -101,8 +102,9 @@ namespace Tests
             Assert.Equal(page, view.Url);
             Assert.Equal("v2", Encoding.UTF8.GetString(view.CurrentContent));
 
-            f.GoBack();
+            web.OnBackPressed();
             Assert.Equal(host.Settings.PortalUrl, web.FinishedUrl);
+            Assert.False(web.IsFinishing);
             f.LoadUrl(page);
             f.ClearHistory();
             f.GoBack();
@@ -110,13 +112,13 @@ namespace Tests
             f.LoadUrl("");
             Assert.Equal(host.Settings.PortalUrl, web.StartedUrl);
 
-            f.SetErrorPage();
-            Assert.Equal("file:///android_asset/Error.html", web.FinishedUrl);
-            Assert.Contains("could not be loaded", Encoding.UTF8.GetString(view.CurrentContent));
-
             f.OpenExternalUrl("https://example.org/x");
             Assert.Equal(Intent.ActionView, LastIntent().Action);
             Assert.Equal("https://example.org/x", LastIntent().Data.ToString());
+
+            f.ClearHistory();
+            web.OnBackPressed();
+            Assert.True(web.IsFinishing, "Back with no history left the portal open");
         }
 
         [Theory]
@@ -169,7 +171,7 @@ namespace Tests
         }
 
         [Fact]
-        public void PortalLoadErrorIsReportedAndCertificateErrorCancels()
+        public void PortalLoadErrorShowsErrorPageAndCertificateErrorCancels()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -179,27 +181,34 @@ namespace Tests
             var web = LaunchWeb();
             web.Fragment.LoadUrl(dead);
             Assert.Contains("Cannot load page: " + dead, Device.Toasts);
+            Assert.Equal("file:///android_asset/Error.html", web.FinishedUrl);
+            Assert.Contains("could not be loaded", Encoding.UTF8.GetString(View(web, Resource.Id.web_webview).CurrentContent));
+            Assert.Equal(ViewStates.Visible, View(web, Resource.Id.web_webview).Visibility);
             Assert.True(View(web, Resource.Id.web_webview).RaiseSslError(host.Server.BaseUrl), "certificate error not cancelled");
         }
 
         // Local-content shell (MainActivity + ErpAppWebFragment + LocalPageViewClient)
 
         [Fact]
-        public void MainDownloadsContentPackageAndThemeAndSavesVersion()
+        public void MainDownloadsContentPackageAndThemeAndSavesVersionAtEachStart()
         {
             if (Directory.Exists(Docs("content"))) Directory.Delete(Docs("content"), true);
+            host.Server.AddContentFile("app.js", Encoding.UTF8.GetBytes("var old;"));
+            host.Server.AddContentFile("css/site.css", Encoding.UTF8.GetBytes("body{}"));
+            LaunchMain().Finish();
             host.Server.AddContentFile("app.js", Encoding.UTF8.GetBytes("var a;"));
             var main = LaunchMain();
 
             Assert.Equal(host.Server.Theme, File.ReadAllText(Docs("content", "static", "index.html")));
             Assert.Equal("var a;", File.ReadAllText(Docs("content", "static", "app.js")));
+            Assert.Equal("body{}", File.ReadAllText(Docs("content", "static", "css", "site.css")));
             Assert.Equal("1", File.ReadAllText(Docs("content", "static", "version.txt")));
             Assert.False(File.Exists(Docs(DecodeString(7278), "content.zip")));
             Assert.Equal(ViewStates.Visible, View(main, Resource.Id.main_webview).Visibility);
         }
 
         [Fact]
-        public void MainWithoutThemeSavesNoVersion()
+        public void MainWithoutThemeToastsTheErrorAndSavesNoVersion()
         {
             if (Directory.Exists(Docs("content"))) Directory.Delete(Docs("content"), true);
             string theme = host.Server.Theme;
@@ -208,6 +217,7 @@ namespace Tests
             finally { host.Server.Theme = theme; }
             Assert.True(Directory.Exists(Docs("content", "static")));
             Assert.False(File.Exists(Docs("content", "static", "version.txt")));
+            lock (Device.Toasts) Assert.Contains(Device.Toasts, t => t.Contains("(404) Not Found"));
         }
 
         [Fact]

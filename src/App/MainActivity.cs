@@ -1,6 +1,7 @@
 using Android.Content;
 using Android.OS;
 using Android.Views;
+using Android.Widget;
 using AppLib;
 
 namespace App
@@ -34,7 +35,7 @@ namespace App
                 VolatileStorageId = state.VolatileStorageId,
                 TempStoragePath = state.TempStoragePath
             };
-            SupportFragmentManager.BeginTransaction().Add(Resource.Id.main_layout, fragment).Commit();
+            SupportFragmentManager.BeginTransaction().Add(Resource.Id.main_layout, fragment).CommitNow();
             fragment.FragmentView = FindViewById<View>(Resource.Id.main_layout);
             fragment.Initialize(fragment.FragmentView, Resource.Id.main_webview, OnHomePageLoaded);
             LoadContent(s);
@@ -44,8 +45,9 @@ namespace App
         async void LoadContent(AppSettings s)
         {
             fragment.PrepareResources();
-            if (!fragment.ResourcePrepared)
-                await fragment.LoadThemeAsync(s.ContentUrl, s.ThemeUrl, null);
+            string error = fragment.ResourcePrepared ? "" : await fragment.LoadThemeAsync(s.ContentUrl, s.ThemeUrl, null);
+            if (!string.IsNullOrEmpty(error))
+                RunOnUiThread(() => ShowToast(error, ToastLength.Long, GravityFlags.Center));
             RunOnUiThread(() =>
             {
                 if (!fragment.ResourcePrepared)

@@ -21,7 +21,7 @@ namespace App
             base.OnCreate(savedInstanceState);
             SetContentView(Resource.Layout.web);
             fragment = new PortalFragment { AppUrl = ((MainApplication)Application).Settings.PortalUrl, WhiteListedUrls = new List<string>() };
-            SupportFragmentManager.BeginTransaction().Add(Resource.Id.web_layout, fragment).Commit();
+            SupportFragmentManager.BeginTransaction().Add(Resource.Id.web_layout, fragment).CommitNow();
             fragment.FragmentView = FindViewById<View>(Resource.Id.web_layout);
             fragment.Initialize(fragment.FragmentView, Resource.Id.web_webview,
                 p => Progress = p, OnInternetError, url => StartedUrl = url, OnPageFinish);
@@ -31,6 +31,16 @@ namespace App
         void OnInternetError(string url)
         {
             ShowToast(string.Format(Resources.GetString(Resource.String.str_page_load_error), url), ToastLength.Long, GravityFlags.Center);
+            fragment.SetErrorPage();
+        }
+
+        /// <summary>Back goes back in the page's history; with none left it closes the portal.</summary>
+        public override void OnBackPressed()
+        {
+            if (FindViewById<Android.Webkit.WebView>(Resource.Id.web_webview).CanGoBack())
+                fragment.GoBack();
+            else
+                base.OnBackPressed();
         }
 
         void OnPageFinish(string url)

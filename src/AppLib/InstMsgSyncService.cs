@@ -120,7 +120,7 @@ namespace AppLib
                                 continue;
 
                             clearedCount++;
-                            _instDal.ExecuteScalerValue<int>("DELETE FROM SyncUpdate WHERE [Key]=?", t);
+                            _instDal.ExecuteScalerValue<int>("DELETE FROM SyncUpdate WHERE [Key]=?", t + "M");
                         }
 
                         if (clearedCount > 0)

@@ -545,7 +545,7 @@ namespace WebShell
                                 break;
                             }
 
-                            ZipFile.ExtractToDirectory(download_file, download_dir);
+                            ZipFile.ExtractToDirectory(download_file, download_dir, true);
 
                             if (!string.IsNullOrEmpty(themeCssEndPoint))
                             {

@@ -1,5 +1,5 @@
 // Stands in for the institute's server: an in-memory HTTP server on 127.0.0.1 that answers the app's
-// web API requests, its event lists, message bodies, stored resources and the web-content package.
+// web API requests, its event lists, message bodies, stored resources, the web-content package and the portal's pages.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -263,6 +263,14 @@ namespace ApiServer
                 {
                     var theme = Theme;
                     (status, data) = theme == null ? (404, null) : (200, Encoding.UTF8.GetBytes(theme));
+                    type = "text/html; charset=utf-8";
+                }
+                else if (path.StartsWith("/portal/"))
+                {
+                    // The portal's pages are the content folder's; a folder answers its index.html.
+                    var name = Uri.UnescapeDataString(path.Substring(8));
+                    lock (_lock)
+                        (status, data) = _content.TryGetValue(name == "" || name.EndsWith("/") ? name + "index.html" : name, out var page) ? (200, page) : (404, null);
                     type = "text/html; charset=utf-8";
                 }
                 else

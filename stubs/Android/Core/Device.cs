@@ -75,6 +75,8 @@ namespace Android.App
         {
             lock (UiLock)
             {
+                if (SynchronizationContext.Current == null)
+                    SynchronizationContext.SetSynchronizationContext(new UiContext());
                 Application = (Application)Activator.CreateInstance(applicationType);
                 Application.OnCreate();
                 return Application;
@@ -103,7 +105,7 @@ namespace Android.App
         // Delivers to registered receivers and to enabled manifest receivers whose filter matches.
         public static void SendSystemBroadcast(Intent intent) { Broadcast(intent); }
 
-        // Waits until no IntentService has work queued or running and no wake lock is held.
+        // Waits until no IntentService has work queued or running, no wake lock is held and no async handler runs.
         public static bool WaitForIdle(int timeoutMs)
         {
             var sw = Stopwatch.StartNew();
@@ -145,6 +147,15 @@ namespace Android.App
         }
 
         internal static void AddWork(int delta) { Interlocked.Add(ref work, delta); }
+
+        // The context of the thread that starts the app, as Android's main looper gives one: an async handler
+        // (async void) started on it keeps the device busy until it ends.
+        sealed class UiContext : SynchronizationContext
+        {
+            public override void OperationStarted() { AddWork(1); }
+            public override void OperationCompleted() { AddWork(-1); }
+            public override SynchronizationContext CreateCopy() { return this; }
+        }
 
         internal static void Crash(string who, Exception e) { Console.Error.WriteLine("[crash] " + who + ": " + e); }
 

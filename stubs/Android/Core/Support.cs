@@ -63,7 +63,7 @@ namespace Android.Support.V4.App
             return this;
         }
 
-        public int Commit()
+        public void CommitNow()
         {
             var host = manager.Host;
             lock (Device.UiLock)
@@ -79,7 +79,6 @@ namespace Android.Support.V4.App
                     var view = f.OnCreateView(LayoutInflater.From(host), container, null);
                     if (view != null) container?.AddView(view);
                 }
-            return 0;
         }
     }
 }

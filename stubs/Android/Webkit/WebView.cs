@@ -23,6 +23,8 @@ namespace Android.Webkit
         CancellationTokenSource loading;
         bool stopped;
         SslPolicyErrors sslErrors;
+        bool loadingNow;
+        (string, bool)? next;
         internal int FetchTimeoutMs = 30000;
         // The app's assets, as Android serves them to a web view.
         const string AssetPrefix = "file:///android_asset/";
@@ -93,6 +95,16 @@ namespace Android.Webkit
         void Load(string url, bool record)
         {
             if (url == null) return;
+            // As on Android, a load asked for by a client's call during a load starts once that one has finished.
+            if (loadingNow) { next = (url, record); return; }
+            loadingNow = true;
+            try { Run(url, record); }
+            finally { loadingNow = false; }
+            if (next is (string, bool) n) { next = null; Load(n.Item1, n.Item2); }
+        }
+
+        void Run(string url, bool record)
+        {
             Url = url;
             CurrentContent = null;
             stopped = false;
