@@ -164,6 +164,7 @@ namespace Tests
             Assert.Equal(1, d.FindViewById<Spinner>(Resource.Id.sp_theme).SelectedItemPosition);
             Assert.Equal(ViewStates.Visible, d.FindViewById<ImageView>(Resource.Id.iv_preview).Visibility);
             var rendered = NewFiles(before, "*.jpg").Single(f => !f.EndsWith("_c.jpg"));
+            Assert.Single(NewFiles(before, "*_c.jpg"));
             var first = File.ReadAllBytes(rendered);
 
             Render(d, () => d.FindViewById<Spinner>(Resource.Id.sp_theme).SetSelection(7));
@@ -191,6 +192,24 @@ namespace Tests
             Assert.Equal(7, d2.FindViewById<Spinner>(Resource.Id.sp_theme).SelectedItemPosition);
             d2.PerformNegative();
             again.Finish();
+        }
+
+        [Fact]
+        public void MessageAsImageConfirmedAfterTheScreenStoppedIsRenderedAgain()
+        {
+            var screen = Open<TextMessageActivity>("callNativeInitChatMsg", "To all: ");
+            Type(screen, "Back after a call.");
+            var before = Directory.GetFiles(Temp);
+            var d = Render(null, () => screen.FindViewById<Button>(Resource.Id.btn_send_image).PerformClick());
+            var rendered = NewFiles(before, "*.jpg").Single(f => !f.EndsWith("_c.jpg"));
+            var note = File.ReadAllBytes(rendered);
+            Device.Launch(typeof(DocViewerActivity)).Finish();   // another screen covers this one, then closes
+            Assert.False(File.Exists(rendered));
+
+            d.PerformPositive();
+
+            Assert.Equal(note, Stored(WaitReceived().ResId));
+            WaitToast("Successfully sent.");
         }
 
         [Theory]

@@ -180,9 +180,9 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("Office", true)]
-        [InlineData(null, false)]
-        public void DeleteSenderMessagesBroadcastsAndResetsUnread(string sender, bool senderBroadcast)
+        [InlineData("Office")]
+        [InlineData(null)]
+        public void DeleteSenderMessagesBroadcastsAndResetsUnread(string sender)
         {
             Relay(false, false, DecodeString(4142), DecodeString(4174));
             AddPost("m1", 2, "r1", "m1.png", "Office");
@@ -195,9 +195,7 @@ namespace Tests
             ShowFiles("after delete " + (sender ?? "all"));
             output.WriteLine("[rows] " + state.InstDal.QueryRecords<Post>("SELECT * FROM Post").Count);
             Assert.Equal(0, Global.GetUnreadMesageCount());
-            var expected = new List<(string, string, int, string, bool)> { ("local", DecodeString(4142), 200, "", true) };
-            if (senderBroadcast) expected.Add(("local", DecodeString(4174), 200, sender, true));
-            Assert.Equal(expected, calls);
+            Assert.Equal(new[] { ("local", DecodeString(4142), 200, "", true), ("local", DecodeString(4174), 200, sender, true) }, calls);
         }
 
         [Fact]

@@ -270,12 +270,27 @@ namespace Tests
             var main = LaunchMain();
             Assert.Equal("[]", Call(main, "UVXBCGUNQWV0SQ1MSU5FVMSN", "[\"public-key\"]"));
             Assert.Equal("[\"\"]", Call(main, "callNativeClientDataKey", "[]"));   // salt bytes (1202) stop the key
-            Assert.Equal("\"\"", Call(main, "ADfusamlvl2z049w", "[\"box\",\"d1\",\"hello\"]"));
+            Assert.Equal(PluginResult.Status.Error, Exec(main, "ADfusamlvl2z049w", "[\"box\",\"d1\",\"hello\"]").WaitForResult(15000).ResultStatus);   // not stored
             Assert.Equal("\"\"", Call(main, "callNativeGetLocalData", "[\"box\",\"d1\"]"));
 
             Directory.CreateDirectory(Docs(DecodeString(1262)));
             File.WriteAllText(Docs(DecodeString(1262), "legacy"), "{\"a\":1}");
             Assert.Equal("{\"a\":1}", JsonSerializer.Deserialize<string>(Call(main, "callNativeGetLocalData", "[\"box\",\"legacy\"]")));
+        }
+
+        [Fact]
+        public void LocalAssetFileKeepsItsBytes()
+        {
+            var main = LaunchMain();
+            var data = Encoding.UTF8.GetBytes("<p>ü ✓</p>").Concat(Enumerable.Range(0, 256).Select(i => (byte)i)).ToArray();
+            string assets = Device.AssetsDirectory;
+            Device.AssetsDirectory = Docs();
+            try
+            {
+                File.WriteAllBytes(Docs("logo.bin"), data);
+                Assert.Equal(data, new ErpAppWebFragment { RootActivity = main }.GetLocalAssetFile("logo.bin"));
+            }
+            finally { Device.AssetsDirectory = assets; }
         }
 
         [Fact]

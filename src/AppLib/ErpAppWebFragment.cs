@@ -239,7 +239,7 @@ namespace AppLib
                 {
                     try
                     {
-                        System.Net.WebClient w = new System.Net.WebClient();
+                        using System.Net.WebClient w = new System.Net.WebClient();
                         string url = StorageUrl + VolatileStorageId + StringDecoder.DecodeString(3678) + resFileName;
                         w.DownloadFile(new System.Uri(url), resCacheFilePath);
                     }
@@ -332,6 +332,7 @@ namespace AppLib
 
         public void SetLocalData(string container, string dataName, string content, CallbackContext cb = default)
         {
+            bool failed = false;
             try
             {
                 string virtualStoragePath = Path.Combine(FileUtils.GetAppDataDirectoryPath(), StringDecoder.DecodeString(1262));
@@ -352,13 +353,14 @@ namespace AppLib
             }
             catch (Exception)
             {
+                failed = true;
             }
 
             if (cb != default)
             {
                 try
                 {
-                    PluginResult pluginResult = new PluginResult(PluginResult.Status.Ok, "");
+                    PluginResult pluginResult = new PluginResult(failed ? PluginResult.Status.Error : PluginResult.Status.Ok, "");
                     pluginResult.KeepCallback = false;
                     cb.SendPluginResult(pluginResult);
                     cb = default;
@@ -372,6 +374,7 @@ namespace AppLib
 
         public void SetLocalResource(string container, string dataName, string content, CallbackContext cb = default)
         {
+            bool failed = false;
             try
             {
                 string virtualStoragePath = Path.Combine(FileUtils.GetAppDataDirectoryPath(), StringDecoder.DecodeString(1262));
@@ -388,13 +391,14 @@ namespace AppLib
             }
             catch (Exception)
             {
+                failed = true;
             }
 
             if (cb != default)
             {
                 try
                 {
-                    PluginResult pluginResult = new PluginResult(PluginResult.Status.Ok, "");
+                    PluginResult pluginResult = new PluginResult(failed ? PluginResult.Status.Error : PluginResult.Status.Ok, "");
                     pluginResult.KeepCallback = false;
                     cb.SendPluginResult(pluginResult);
                     cb = default;
@@ -429,6 +433,7 @@ namespace AppLib
                         byte[] key = Encoding.UTF8.GetBytes(GetPassphrase());
                         key = SHA256.Create().ComputeHash(key);
                         byte[] encryptedData = EncryptBytes(Encoding.UTF8.GetBytes(jsonCompatibleJsObject), key);
+                        Directory.CreateDirectory(Path.GetDirectoryName(virtualStoragePath));
                         File.WriteAllBytes(virtualStoragePath, encryptedData);
                         File.Delete(plainDataPath);
                     }
@@ -469,6 +474,7 @@ namespace AppLib
                     if (File.Exists(plainDataPath))
                     {
                         jsonCompatibleJsObject = File.ReadAllText(plainDataPath, Encoding.UTF8);
+                        Directory.CreateDirectory(Path.GetDirectoryName(virtualStoragePath));
                         File.WriteAllText(virtualStoragePath, jsonCompatibleJsObject, Encoding.UTF8);
                         File.Delete(plainDataPath);
                     }
@@ -681,10 +687,11 @@ namespace AppLib
         {
             try
             {
-                using (System.IO.StreamReader sr = new System.IO.StreamReader(RootActivity.Assets.Open(assetFilePath)))
+                using (System.IO.Stream sr = RootActivity.Assets.Open(assetFilePath))
+                using (MemoryStream content = new MemoryStream())
                 {
-                    string content = sr.ReadToEnd();
-                    return System.Text.Encoding.ASCII.GetBytes(content);
+                    sr.CopyTo(content);
+                    return content.ToArray();
                 }
             }
             catch (Exception)

@@ -148,6 +148,7 @@ namespace AppLib
 						PlatformUtils.SetStringPreference (FConstants.prefNameSpace, FConstants.keyClientDataSource, args.GetString(0));
 						PlatformUtils.SetStringPreference (FConstants.prefNameSpace, FConstants.keyClientDataStore, args.GetString(1));
 
+						bool failed = false;
 						try {
 
 							PlatformUtils.SetBoolPreference (FConstants.prefNameSpace, FConstants.prefServiceStartUp, true);
@@ -171,14 +172,14 @@ namespace AppLib
 							}
 
 						} catch(System.Exception) {
-
+							failed = true;
 						}
 
 						if(callbackContext != null) {
 
 							JSONArray output = new JSONArray();
 
-							PluginResult pcallbackResult = new PluginResult(PluginResult.Status.Ok, output);
+							PluginResult pcallbackResult = new PluginResult(failed ? PluginResult.Status.Error : PluginResult.Status.Ok, output);
 							pcallbackResult.KeepCallback = false;
 							callbackContext.SendPluginResult(pcallbackResult);
 
@@ -324,19 +325,20 @@ namespace AppLib
 
 					Task.Run (() => {
 
+						bool failed = false;
 						try {
 
 							PlatformUtils.SetStringPreference(FConstants.prefNameSpace, FConstants.cllientAppPath, args.GetString (0));
 
 						} catch(System.Exception) {
-							
+							failed = true;
 						}
 
 						if(callbackContext != null) {
 
 							JSONArray output = new JSONArray();
 
-							PluginResult pcallbackResult = new PluginResult(PluginResult.Status.Ok, output);
+							PluginResult pcallbackResult = new PluginResult(failed ? PluginResult.Status.Error : PluginResult.Status.Ok, output);
 							pcallbackResult.KeepCallback = false;
 							callbackContext.SendPluginResult(pcallbackResult);
 
@@ -532,6 +534,8 @@ namespace AppLib
 
 					}
 
+				} else {
+					return false;
 				}
 
 			} catch(System.Exception) {
@@ -541,16 +545,17 @@ namespace AppLib
 			return true;
 		}
 	
+		// null gives no answer, so Cordova's allow list from config.xml decides.
 		public override Java.Lang.Boolean  ShouldAllowNavigation(string p0) {
-			return new Java.Lang.Boolean(true);
+			return null;
 		}
 
 		public override Java.Lang.Boolean  ShouldAllowRequest(string p0) {
-			return new Java.Lang.Boolean(true);
+			return null;
 		}	
 
 		public override Java.Lang.Boolean ShouldOpenExternalUrl (string p0) {
-			return new Java.Lang.Boolean(true);
+			return null;
 		}
 	}
 }

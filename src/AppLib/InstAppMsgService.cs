@@ -115,9 +115,8 @@ namespace AppLib
                     // Send message to the App
                     this.BroadcastCompletion(StringDecoder.DecodeString(4142), 1, 200, "");
 
-                    // When altSenderId is null, this call throws after the deletion has already
-                    // completed, and the exception is swallowed by the outer catch.
-                    if (altSenderId.IndexOf(StringDecoder.DecodeString(4168), StringComparison.OrdinalIgnoreCase) == -1)
+                    // A missing sender id counts as an empty one, as in the select and delete above.
+                    if (String.IsNullOrEmpty(altSenderId) || altSenderId.IndexOf(StringDecoder.DecodeString(4168), StringComparison.OrdinalIgnoreCase) == -1)
                     {
                         this.BroadcastCompletion(StringDecoder.DecodeString(4174), 1, 200, altSenderId);
                     }

@@ -730,8 +730,9 @@ namespace AppLib
                 if (req != null)
                 {
                     req.ConnectionGroupName = host;
-                    // Set to the current time on each request.
-                    req.Headers.Add("If-Modified-Since", DateTime.UtcNow.ToString("R")); //i.e. Sun, 26 Jul 1992 16:45:00 GMT
+                    // A date long past, so neither a cache nor the server answers 304 Not Modified
+                    // in place of the list.
+                    req.IfModifiedSince = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); //i.e. Thu, 01 Jan 1970 00:00:00 GMT
                     req.Accept = "application/json";
                     req.Headers.Add("Accept-Encoding", "gzip, deflate");
                     req.Headers.Add("Content-Encoding", "gzip, deflate");
@@ -760,7 +761,7 @@ namespace AppLib
             {
                 if (we.Response != null)
                 {
-                    var httpResponse = we.Response as HttpWebResponse;
+                    using var httpResponse = we.Response as HttpWebResponse;
                     // The "204" marker tells the caller to refresh the update URLs.
                     if (httpResponse.StatusCode == HttpStatusCode.Forbidden || httpResponse.StatusCode == HttpStatusCode.Unauthorized)
                     {
@@ -856,7 +857,7 @@ namespace AppLib
             {
                 if (we.Response != null)
                 {
-                    var httpResponse = we.Response as HttpWebResponse;
+                    using var httpResponse = we.Response as HttpWebResponse;
                     if (resetConnectionOnError && httpResponse.StatusCode != HttpStatusCode.NotFound && httpResponse.StatusCode != HttpStatusCode.Unauthorized && httpResponse.StatusCode != HttpStatusCode.InternalServerError && httpResponse.StatusCode != HttpStatusCode.Forbidden)
                     {
                         try
@@ -982,8 +983,8 @@ namespace AppLib
                                     fs.Close();
 
                                     // A body shorter or longer than the advertised length is
-                                    // discarded as Conflict.
-                                    if (totalBytesRead != contentLength)
+                                    // discarded as Conflict. Without a length (-1) nothing is compared.
+                                    if (contentLength >= 0 && totalBytesRead != contentLength)
                                     {
                                         File.Delete(tmpPath);
                                         return HttpStatusCode.Conflict;
@@ -1031,7 +1032,7 @@ namespace AppLib
 
                 if (we.Response != null)
                 {
-                    var httpResponse = we.Response as HttpWebResponse;
+                    using var httpResponse = we.Response as HttpWebResponse;
                     if (resetConnectionOnError && httpResponse.StatusCode != HttpStatusCode.NotFound && httpResponse.StatusCode != HttpStatusCode.Unauthorized && httpResponse.StatusCode != HttpStatusCode.InternalServerError && httpResponse.StatusCode != HttpStatusCode.Forbidden)
                     {
                         try
@@ -1043,7 +1044,7 @@ namespace AppLib
                         {
                         }
 
-                        return DownloadFile(url, filePath, postId, progressHandler, cwr);
+                        return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                     }
 
                     if (httpResponse.StatusCode == HttpStatusCode.NotFound)
@@ -1062,7 +1063,7 @@ namespace AppLib
                     {
                     }
 
-                    return DownloadFile(url, filePath, postId, progressHandler, cwr);
+                    return DownloadFile(url, filePath, postId, progressHandler, cwr, false, fileChksm);
                 }
             }
             catch (Exception)

@@ -442,8 +442,8 @@ namespace AppLib
 
         /// <summary>
         /// Temporary images are removed whenever the screen stops, including after a successful
-        /// send. Returning to the screen re-renders them, because the preview is rebuilt on each
-        /// dialog change.
+        /// send. Returning to the screen renders them again on the next dialog change, or on
+        /// confirmation (OnSendImageConfirmed).
         /// </summary>
         protected override void OnStop()
         {
@@ -579,9 +579,8 @@ namespace AppLib
                 alignment = Layout.Alignment.AlignNormal;
             }
             int length = msg.Length;
-            // Counts only '\r' characters, so text that contains only '\n' line breaks gives zero
-            // here.
-            lineCount = msg.Length - msg.Replace("\r", string.Empty).Length;
+            // Counts the '\n' line breaks, which "\r\n" breaks also hold.
+            lineCount = msg.Length - msg.Replace("\n", string.Empty).Length;
             // Each threshold crossed adds 100 px of width and removes 4 from the font size. For
             // example, 250 characters crosses two thresholds, giving width 600 and font 32. The
             // maximum is width 800 with font 24.
@@ -932,7 +931,10 @@ namespace AppLib
             {
                 PlatformUtils.SetIntPreference("70nQW90nia10JZ6AKvDE", "JuCqJQDkGVYGNDy24mnp", this.watermarkAlpha);
             }
-            // The upload uses imageFilePath, which the last successful preview render wrote.
+            // The upload uses imageFilePath, which the last successful preview render wrote. When
+            // no render has written it yet, or OnStop removed it, it is rendered here first.
+            if (!File.Exists(imageFilePath) && !await RenderPreviewAsync())
+                return;
             await SendImageAsync(imageFileStamp + ".jpg", imageFilePath);
         }
 

@@ -28,9 +28,10 @@ namespace CordovaPlugins
                 {
                     ThisFragment.OnLogoutInitiated();
                 }
+                return true;
             }
             
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -38,7 +39,7 @@ namespace CordovaPlugins
         /// </summary>
         public override Java.Lang.Boolean ShouldAllowNavigation(string p0)
         {
-            return (Java.Lang.Boolean)true;
+            return null;
         }
 
         /// <summary>
@@ -46,7 +47,7 @@ namespace CordovaPlugins
         /// </summary>
         public override Java.Lang.Boolean ShouldAllowRequest(string p0)
         {
-            return (Java.Lang.Boolean)true;
+            return null;
         }
 
         /// <summary>
@@ -54,7 +55,7 @@ namespace CordovaPlugins
         /// </summary>
         public override Java.Lang.Boolean ShouldOpenExternalUrl(string p0)
         {
-            return (Java.Lang.Boolean)true;
+            return null;
         }
 
     }

@@ -149,7 +149,8 @@ namespace WebShell
 
                 if (!string.IsNullOrEmpty(encryptedFileName))
                     buffer = DecryptToArray(Path.Combine(appDataDir, encryptedFileName));
-                else
+                // An unmapped file, or one that does not decrypt, answers empty.
+                if (buffer == null)
                 {
                     return new WebResourceResponse("text/html", "UTF-8", new MemoryStream(System.Text.Encoding.UTF8.GetBytes("")));
                 }
@@ -551,7 +552,7 @@ namespace WebShell
                             {
                                 string theme_file = Path.Combine(download_dir, "index.html");
 
-                                WebClient wbc = new WebClient();
+                                using WebClient wbc = new WebClient();
                                 wbc.DownloadFile(new Uri(themeCssEndPoint), theme_file);
                             }
 

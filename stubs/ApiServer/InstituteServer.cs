@@ -36,6 +36,8 @@ namespace ApiServer
         private HttpListener _listener;
         private long _seq;
         private int _requests;
+        // When an event was last added (UTC, whole seconds, as HTTP dates carry them).
+        private DateTime _eventsChanged = Seconds(DateTime.UtcNow);
 
         /// <summary>When set, API requests must carry this institute code.</summary>
         public string InstCode { get; set; }
@@ -194,6 +196,8 @@ namespace ApiServer
                     c["at"] == null ? (DateTime?)null : DateTime.Parse((string)c["at"]).ToUniversalTime());
         }
 
+        private static DateTime Seconds(DateTime t) => new DateTime(t.Ticks - t.Ticks % TimeSpan.TicksPerSecond, DateTimeKind.Utc);
+
         private DateTime Utc(DateTime? at) => at == null ? Clock() : at.Value.Kind == DateTimeKind.Local ? at.Value.ToUniversalTime() : at.Value;
 
         private string NewId(DateTime at) => at.ToString("yyyyMMddHHmm") + (++_seq).ToString("D6");
@@ -222,6 +226,7 @@ namespace ApiServer
 
         private void AddEvent(string mobileNo, DateTime at, string key)
         {
+            _eventsChanged = Seconds(DateTime.UtcNow);
             _events.Add(new Event
             {
                 Owner = mobileNo, Stamp = at.ToString("yyyyMMddHHmm"), Seq = ++_seq,
@@ -248,7 +253,7 @@ namespace ApiServer
                     data = Encoding.UTF8.GetBytes((answer ?? new JsonObject()).ToJsonString(Json));
                 }
                 else if (path.StartsWith("/evt/") || path.StartsWith("/pevt/"))
-                    (status, data) = Events(path.Substring(path.IndexOf('/', 1) + 1), ctx.Request.Url.Query);
+                    (status, data) = Events(path.Substring(path.IndexOf('/', 1) + 1), ctx.Request.Url.Query, ctx.Request.Headers["If-Modified-Since"]);
                 else if (path.StartsWith("/storage/"))
                 {
                     (status, data) = Storage(Uri.UnescapeDataString(path.Substring(9)));
@@ -381,9 +386,10 @@ namespace ApiServer
 
         /// <summary>
         /// Private: "?getpub=0&amp;idx=MOBILE&amp;TOKEN'"; public: "?getpub=0&amp;idx=TOKEN'". The TOKEN's first 12
-        /// characters are a yyyyMMddHHmm stamp; events at or after it are listed in order.
+        /// characters are a yyyyMMddHHmm stamp; events at or after it are listed in order. An If-Modified-Since
+        /// at or after the last added event answers 304 Not Modified, as HTTP's conditional GET does.
         /// </summary>
-        private (int, byte[]) Events(string urlToken, string query)
+        private (int, byte[]) Events(string urlToken, string query, string ifModifiedSince)
         {
             string idx = null, token = null;
             foreach (var part in query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries))
@@ -406,6 +412,9 @@ namespace ApiServer
                 token = token?.TrimEnd('\'');
                 if (token == null || token.Length < 12 || !DateTime.TryParseExact(token.Substring(0, 12), "yyyyMMddHHmm", null, System.Globalization.DateTimeStyles.None, out _))
                     return (400, null);
+                if (DateTime.TryParse(ifModifiedSince, System.Globalization.CultureInfo.InvariantCulture,
+                        System.Globalization.DateTimeStyles.AdjustToUniversal, out var since) && since >= _eventsChanged)
+                    return (304, null);
                 var from = token.Substring(0, 12);
                 var list = new JsonArray();
                 foreach (var e in _events.Where(e => (isPublic ? string.IsNullOrEmpty(e.Owner) : e.Owner == owner) && string.CompareOrdinal(e.Stamp, from) >= 0)
