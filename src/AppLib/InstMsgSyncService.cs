@@ -735,6 +735,7 @@ namespace AppLib
                     req.IfModifiedSince = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc); //i.e. Thu, 01 Jan 1970 00:00:00 GMT
                     req.Accept = "application/json";
                     req.Headers.Add("Accept-Encoding", "gzip, deflate");
+                    req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     req.Headers.Add("Content-Encoding", "gzip, deflate");
                     req.KeepAlive = true;
 
@@ -829,6 +830,7 @@ namespace AppLib
                 {
                     req.ConnectionGroupName = host;
                     req.Headers.Add("Accept-Encoding", "gzip, deflate");
+                    req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     req.Headers.Add("Content-Encoding", "gzip, deflate");
                     req.KeepAlive = true;
 
@@ -931,6 +933,7 @@ namespace AppLib
                 {
                     req.ConnectionGroupName = host;
                     req.Headers.Add("Accept-Encoding", "gzip, deflate");
+                    req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
                     req.Headers.Add("Content-Encoding", "gzip, deflate");
                     req.KeepAlive = true;
 

@@ -293,6 +293,17 @@ namespace ApiServer
             {
                 ctx.Response.StatusCode = status;
                 data ??= Array.Empty<byte>();
+                // JSON and text are compressed when the request asks for gzip, as web servers do.
+                if (status == 200 && data.Length > 0 && (type.StartsWith("application/json") || type.StartsWith("text/")) && (ctx.Request.Headers["Accept-Encoding"] ?? "").Contains("gzip"))
+                {
+                    using (var ms = new MemoryStream())
+                    {
+                        using (var gz = new GZipStream(ms, CompressionLevel.Fastest, true))
+                            gz.Write(data, 0, data.Length);
+                        data = ms.ToArray();
+                    }
+                    ctx.Response.AddHeader("Content-Encoding", "gzip");
+                }
                 ctx.Response.ContentType = type;
                 ctx.Response.ContentLength64 = data.Length;
                 ctx.Response.OutputStream.Write(data, 0, data.Length);
