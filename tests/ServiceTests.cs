@@ -194,7 +194,7 @@ namespace Tests
 
             ShowFiles("after delete " + (sender ?? "all"));
             output.WriteLine("[rows] " + state.InstDal.QueryRecords<Post>("SELECT * FROM Post").Count);
-            Assert.Equal(0, Global.GetUnreadMesageCount());
+            Assert.Equal(0, Global.GetUnreadMessageCount());
             Assert.Equal(new[] { ("local", DecodeString(4142), 200, "", true), ("local", DecodeString(4174), 200, sender, true) }, calls);
         }
 
@@ -209,7 +209,7 @@ namespace Tests
 
             ShowFiles("after wipe");
             Assert.Equal(DecodeString(324), PlatformUtils.GetStringPreference(DecodeString(2670), DecodeString(4294), null));
-            Assert.Equal(0, Global.GetUnreadMesageCount());
+            Assert.Equal(0, Global.GetUnreadMessageCount());
             Assert.Equal(new[] { ("local", DecodeString(4142), 200, "", true) }, calls);
         }
 

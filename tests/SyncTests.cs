@@ -109,7 +109,7 @@ namespace Tests
             var srid = Assert.Single(heard.Of("MSGISERVERCOMMAND"));
             Assert.Equal(("Please update", "UPDATE"), (srid.GetStringExtra("GNMESSAGE"), srid.GetStringExtra("COMMAND")));
             Assert.Equal(cmd + ";S-RID;Please update;UPDATE", Assert.Single(Queue()).Key);
-            Assert.Equal(4, Global.GetUnreadMesageCount());
+            Assert.Equal(4, Global.GetUnreadMessageCount());
             var actions = heard.Actions();
             Assert.Equal("SYNC_PROCESSINITIATED", actions.First());
             Assert.Equal("SYNC_PROCESSNGCOMPLETED", actions.Last());
@@ -129,7 +129,7 @@ namespace Tests
 
             Sync();
             Assert.Equal(first.Select(p => (p.ID, p.Key)), Posts().Select(p => (p.ID, p.Key)));
-            Assert.Equal(2, Global.GetUnreadMesageCount());
+            Assert.Equal(2, Global.GetUnreadMessageCount());
             Assert.DoesNotContain("MSGIUNREADMSGCOUNT", heard.Actions().Skip(heard.Actions().LastIndexOf("SYNC_PROCESSINITIATED")));
 
             server.PostDelete(null, gone);

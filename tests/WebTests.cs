@@ -261,7 +261,7 @@ namespace Tests
             Assert.Equal("[\"0912555\",\"key-5\",\"" + host.Server.ApiUrl + "\"]", Call(main, "callNativeClientEnvData", "[]"));
 
             Assert.Equal("[]", Call(main, "JCP8IMFOUk9VUl9QQVRIPSJA", "[\"/apps/portal\"]"));
-            Assert.Equal("/apps/portal", PlatformUtils.GetStringPreference(FConstants.prefNameSpace, FConstants.cllientAppPath, ""));
+            Assert.Equal("/apps/portal", PlatformUtils.GetStringPreference(FConstants.prefNameSpace, FConstants.clientAppPath, ""));
         }
 
         [Fact]

@@ -119,11 +119,11 @@ namespace AppLib
 			webViewClient.SetBaseUrl(AppUrl);
 			webViewClient.SetLoginUrl(AppSecUrl);
 
-			webViewClient.SetCallbackPrefix(AppDefDownloadFileName);
-			webViewClient.SetRedirectUrl(AppFileDownloadTitle);
+			webViewClient.SetDefaultDownloadFileName(AppDefDownloadFileName);
+			webViewClient.SetFileDownloadTitle(AppFileDownloadTitle);
 
 
-			webViewClient.SetExternalPrefixes(WhiteListedUrls);
+			webViewClient.SetUrlSchemes(WhiteListedUrls);
 
 
 			// The client is set before Cordova is initialised, so every load, including the first,

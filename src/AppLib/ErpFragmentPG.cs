@@ -328,7 +328,7 @@ namespace AppLib
 						bool failed = false;
 						try {
 
-							PlatformUtils.SetStringPreference(FConstants.prefNameSpace, FConstants.cllientAppPath, args.GetString (0));
+							PlatformUtils.SetStringPreference(FConstants.prefNameSpace, FConstants.clientAppPath, args.GetString (0));
 
 						} catch(System.Exception) {
 							failed = true;

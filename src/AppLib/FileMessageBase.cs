@@ -137,7 +137,7 @@ namespace AppLib
                     SendFile(ThisActivity, fileName, dstFilePath);
                     alertDialog = null;
                 }));
-                alertDialog.SetNegativeButton("انصراف", new EventHandler<DialogClickEventArgs>(txt_HaveLogFile_Dismissed));
+                alertDialog.SetNegativeButton("انصراف", new EventHandler<DialogClickEventArgs>(OnSendFileCancelled));
                 alertDialog.Display();
             }
             catch (Exception ex)
@@ -152,7 +152,7 @@ namespace AppLib
             return System.IO.Path.GetFullPath(path).StartsWith(root, StringComparison.Ordinal);
         }
 
-        private void txt_HaveLogFile_Dismissed(object sender, DialogClickEventArgs e)
+        private void OnSendFileCancelled(object sender, DialogClickEventArgs e)
         {
             alertDialog = null;
             Finish();

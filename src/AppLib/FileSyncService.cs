@@ -35,7 +35,7 @@ namespace AppLib
         public bool IsCurrentPostInterrupted;
 
         /// <summary>
-        /// Servies's overridden exit function.
+        /// Service's overridden exit function.
         /// </summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void ExitService()
@@ -158,7 +158,7 @@ namespace AppLib
         /// <summary>
         /// Cancels the task.
         /// </summary>
-        /// <param name="PostId">Post identifier.</param>
+        /// <param name="postId">Post identifier.</param>
         /// <param name="startId">Start identifier.</param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void CancelTask(String postId, int startId)
@@ -263,7 +263,7 @@ namespace AppLib
                     // downloaded, and any other post is just dequeued.
                     if (post.ID != 0 && post.Direction == 1)
                     {
-                        this.ProcessOutgoingAttachment(post);
+                        this.ProcessIncomingAttachment(post);
                     }
                 }
 
@@ -323,8 +323,8 @@ namespace AppLib
         /// <summary>
         /// Download Progress message handler
         /// </summary>
-        /// <param name="PostId">Post identifier.</param>
-        /// <param name="PercentageCompleted">Percentage completed.</param>
+        /// <param name="postId">Post identifier.</param>
+        /// <param name="percentageCompleted">Percentage completed.</param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DownloadProgressMessageHandler(String postId, int percentageCompleted)
         {
@@ -345,12 +345,12 @@ namespace AppLib
 
 
         /// <summary>
-        /// Processes the outgoing attachment.
+        /// Downloads a received post's attachment.
         /// </summary>
         /// <returns>Always <c>true</c>.</returns>
         /// <param name="target">Target.</param>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private bool ProcessOutgoingAttachment(Post target)
+        private bool ProcessIncomingAttachment(Post target)
         {
             target.State = -4;
             this.m_Dal.SaveItem<Post>(target);

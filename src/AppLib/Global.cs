@@ -30,7 +30,7 @@ namespace AppLib
             return info.Type == ConnectivityType.Wifi ? ConnectionType.WiFi : ConnectionType.Mobile;
         }
 
-        public static int GetUnreadMesageCount()
+        public static int GetUnreadMessageCount()
         {
             return PlatformUtils.GetIntPreference(FConstants.prefNameSpace, UnreadCountKey, 0);
         }
@@ -38,7 +38,7 @@ namespace AppLib
         public static void IncrementUnreadMessageCount()
         {
             lock (counterLock)
-                PlatformUtils.SetIntPreference(FConstants.prefNameSpace, UnreadCountKey, GetUnreadMesageCount() + 1);
+                PlatformUtils.SetIntPreference(FConstants.prefNameSpace, UnreadCountKey, GetUnreadMessageCount() + 1);
         }
 
         public static void ResetUnreadMessageCount()

@@ -103,17 +103,17 @@ namespace AppLib
                         // The "msgs" extra is a comma-separated list of ids. Each id is first
                         // queued with an "M" suffix, so an id that cannot be cleared now stays
                         // queued for the regular sync.
-                        var msgCount = intent.GetStringExtra("msgs").Split(',');
-                        foreach (var t in msgCount)
+                        var msgIds = intent.GetStringExtra("msgs").Split(',');
+                        foreach (var t in msgIds)
                         {
                             var si = new SyncUpdate { Key = t + "M" };
                             _instDal.SaveItem(si);
                         }
 
                         var clearedCount = 0;
-                        foreach (var t in msgCount)
+                        foreach (var t in msgIds)
                         {
-                            var result = Is404(_userInfo.MobileNo + "&" + t + "M");
+                            var result = ProcessEventKey(_userInfo.MobileNo + "&" + t + "M");
                             // Only handled or given-up ids count as cleared. Ids whose server
                             // could not be reached stay queued.
                             if (result != WEB_SUCCESS && result != WEB_GIVEUP)
@@ -262,16 +262,16 @@ namespace AppLib
             {
                 // The private list is queried with the mobile number and the stored index token.
                 url = url + "&idx=" + _userInfo.MobileNo + "&" + indexToken + "'";
-                var jsonArray = GetUpdates(url, _appState.WebRequestSyncService);
-                if (string.IsNullOrEmpty(jsonArray))
+                var privateJson = GetUpdates(url, _appState.WebRequestSyncService);
+                if (string.IsNullOrEmpty(privateJson))
                     return 2;
 
-                if (jsonArray == "204")
+                if (privateJson == "204")
                     return 1;
 
                 try
                 {
-                    var items = JsonValue.Parse(jsonArray).Get("evt").AsArray();
+                    var items = JsonValue.Parse(privateJson).Get("evt").AsArray();
                     var count = items.Count;
                     hasEvents = true;
 
@@ -407,7 +407,7 @@ namespace AppLib
 
             foreach (var syncUpdate in _instDal.QueryRecords<SyncUpdate>("SELECT * FROM SyncUpdate"))
             {
-                var result = Is404(syncUpdate.Key);
+                var result = ProcessEventKey(syncUpdate.Key);
                 // A handled, missing or meaningless key is removed from the queue.
                 if (result == WEB_SUCCESS)
                 {
@@ -459,7 +459,7 @@ namespace AppLib
 
         private void BroadcastUnreadMessageCount()
         {
-            var unreadMessageCount = Global.GetUnreadMesageCount();
+            var unreadMessageCount = Global.GetUnreadMessageCount();
             // No broadcast is sent when nothing is unread.
             if (unreadMessageCount <= 0)
             {
@@ -471,7 +471,7 @@ namespace AppLib
             BroadcastCompletion(request, 3);
         }
 
-        private int Is404(string eventKey)
+        private int ProcessEventKey(string eventKey)
         {
             // A key without a ';' has no command, so it is treated as done and removed from the
             // queue.

@@ -10,7 +10,7 @@ namespace PxtDroidCore
         public const string keyClientDataSource = "ClientDataSource";
         public const string keyClientDataStore = "ClientDataStore";
         public const string prefServiceStartUp = "ServiceStartUp";
-        public const string cllientAppPath = "ClientAppPath";
+        public const string clientAppPath = "ClientAppPath";
         // The sync service reads its command from the "command" extra; "RecMsg" makes it fetch messages.
         public const string keyServiceCmd = "command";
         public const string cmdServiceStart = "RecMsg";

@@ -32,7 +32,7 @@ namespace WebShell
             int appDataVersion,
             string appDataDir,
             string clientAppsDir,
-            string rootFolderName,
+            string homePageUrl,
             AppLib.OnHomePageLoaded handler,
             Dictionary<string, string> appFilesMap = null
             ) : base()
@@ -42,7 +42,7 @@ namespace WebShell
             this.appDataVersion = appDataVersion;
             this.appDataDir = appDataDir;
             this.clientAppsDir = clientAppsDir;
-            this.homePageUrl = rootFolderName;
+            this.homePageUrl = homePageUrl;
 
             this.homePageHandler = handler;
 
@@ -56,7 +56,7 @@ namespace WebShell
             this.fragment = fragment;
         }
 
-        string _FinalString()
+        string GetPassphrase()
         {
             return "YOUR_PASSPHRASE";
         }
@@ -216,11 +216,11 @@ namespace WebShell
 
                 string filePath = fileList[0];
 
-                byte[] cipherBytes = DecryptToArray(filePath);
+                byte[] clearBytes = DecryptToArray(filePath);
 
-                if (cipherBytes != null)
+                if (clearBytes != null)
                 {
-                    string[] content = System.Text.Encoding.UTF8.GetString(cipherBytes).Split(new char[] { '\n' });
+                    string[] content = System.Text.Encoding.UTF8.GetString(clearBytes).Split(new char[] { '\n' });
 
                     foreach (string s in content)
                     {
@@ -273,7 +273,7 @@ namespace WebShell
             }
         }
 
-        byte[] GenerateRandomBytes()
+        byte[] CreateSalt()
         {
             byte[] bytes = new byte[8];
             Generate1stByte(ref bytes);
@@ -336,7 +336,7 @@ namespace WebShell
                 {
                     byte[] encryptedBytes = null;
 
-                    byte[] saltBytes = GenerateRandomBytes();
+                    byte[] saltBytes = CreateSalt();
 
                     while (true)
                     {
@@ -376,7 +376,7 @@ namespace WebShell
             {
                 byte[] clearBytes = null;
 
-                byte[] saltBytes = GenerateRandomBytes();
+                byte[] saltBytes = CreateSalt();
 
                 try
                 {
@@ -421,7 +421,7 @@ namespace WebShell
             while (true)
             {
                 byte[] clearBytes = System.IO.File.ReadAllBytes(sourceFilePath);
-                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
 
                 passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
@@ -441,7 +441,7 @@ namespace WebShell
             while (true)
             {
                 byte[] cipherBytes = System.IO.File.ReadAllBytes(sourceFilePath);
-                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
                 passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
                 byte[] clearBytes = Decrypt(cipherBytes, passwordBytes);
@@ -473,7 +473,7 @@ namespace WebShell
                     buffer = System.IO.File.ReadAllBytes(file);
                 } while (false);
 
-                passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+                passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
 
                 passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
@@ -483,12 +483,12 @@ namespace WebShell
             return Decrypt(buffer, passwordBytes);
         }
 
-        void EncrypttToFile(string value, string outputFilePath)
+        void EncryptToFile(string value, string outputFilePath)
         {
             while (true)
             {
                 byte[] clearBytes = System.Text.Encoding.UTF8.GetBytes(value);
-                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(_FinalString());
+                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
 
                 passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 

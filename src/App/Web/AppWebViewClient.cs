@@ -23,8 +23,8 @@ namespace App.Web
 
         private string _baseUrl;
         private string _loginUrl;
-        private string _callbackPrefix;
-        private string _redirectUrl;
+        private string _defaultDownloadFileName;
+        private string _fileDownloadTitle;
         private List<string> _urlSchemes;
 
         public string GetBaseUrl()
@@ -47,32 +47,32 @@ namespace App.Web
             _loginUrl = e;
         }
 
-        public string GetCallbackPrefix()
+        public string GetDefaultDownloadFileName()
         {
-            return _callbackPrefix;
+            return _defaultDownloadFileName;
         }
 
-        public void SetCallbackPrefix(string e)
+        public void SetDefaultDownloadFileName(string e)
         {
-            _callbackPrefix = e;
+            _defaultDownloadFileName = e;
         }
 
-        public string GetRedirectUrl()
+        public string GetFileDownloadTitle()
         {
-            return _redirectUrl;
+            return _fileDownloadTitle;
         }
 
-        public void SetRedirectUrl(string e)
+        public void SetFileDownloadTitle(string e)
         {
-            _redirectUrl = e;
+            _fileDownloadTitle = e;
         }
 
-        public List<string> GetExternalPrefixes()
+        public List<string> GetUrlSchemes()
         {
             return _urlSchemes;
         }
 
-        public void SetExternalPrefixes(List<string> e)
+        public void SetUrlSchemes(List<string> e)
         {
             _urlSchemes = e;
         }
