@@ -259,27 +259,26 @@ namespace AppLib
             // is used directly as the index into noteThemes.
             noteThemes = new ButtonTheme[17];
 
-            // Theme fields carry rendering meaning in CreateMessageImage. BorderWidth chooses the
-            // background mode: 2 means a solid BackgroundColor, 1 means a nine-patch resource, 3
-            // means a tiled bitmap over TipTileBorderColor, and any other value draws no
-            // background. TopMargin holds the drawable resource id, and BorderColor is the text
-            // color.
+            // BackgroundMode chooses how CreateMessageImage draws the background: 2 means a solid
+            // BackgroundColor, 1 means a nine-patch resource, 3 means a tiled bitmap over
+            // TipTileBorderColor, and any other value draws no background. BackgroundResId holds
+            // the drawable resource id.
             noteThemes[0] = new ButtonTheme();
-            noteThemes[0].BorderWidth = 2;
+            noteThemes[0].BackgroundMode = 2;
             noteThemes[0].BackgroundColor = Color.White;
             noteThemes[0].Label = "Default";
-            noteThemes[0].BorderColor = Color.Gray;
+            noteThemes[0].TextColor = Color.Gray;
             noteThemes[0].TopPadding = 15;
             noteThemes[0].RightPadding = 15;
             noteThemes[0].LeftPadding = 15;
             noteThemes[0].BottomPadding = 15;
 
-            // A BorderWidth left at its default here draws no solid fill, so the drawable id in
-            // TopMargin is only used if BorderWidth is 1 or 3.
+            // A BackgroundMode left at its default here draws no solid fill, so the drawable id in
+            // BackgroundResId is only used if BackgroundMode is 1 or 3.
             noteThemes[1] = new ButtonTheme();
             noteThemes[1].Label = "Yellow Note";
-            noteThemes[1].TopMargin = ThemeYellowNoteResId;
-            noteThemes[1].BorderColor = this.Resources.GetColor(ThemeYellowNoteTxtClrId);
+            noteThemes[1].BackgroundResId = ThemeYellowNoteResId;
+            noteThemes[1].TextColor = this.Resources.GetColor(ThemeYellowNoteTxtClrId);
             noteThemes[1].TopPadding = 40;
             noteThemes[1].LeftPadding = 40;
             noteThemes[1].BottomPadding = 40;
@@ -287,8 +286,8 @@ namespace AppLib
 
             noteThemes[2] = new ButtonTheme();
             noteThemes[2].Label = "Blue Note";
-            noteThemes[2].TopMargin = ThemeBlueNoteResId;
-            noteThemes[2].BorderColor = this.Resources.GetColor(ThemeBlueNoteTxtClrId);
+            noteThemes[2].BackgroundResId = ThemeBlueNoteResId;
+            noteThemes[2].TextColor = this.Resources.GetColor(ThemeBlueNoteTxtClrId);
             noteThemes[2].LeftPadding = 40;
             noteThemes[2].TopPadding = 40;
             noteThemes[2].RightPadding = 40;
@@ -296,8 +295,8 @@ namespace AppLib
 
             noteThemes[3] = new ButtonTheme();
             noteThemes[3].Label = "Green Note";
-            noteThemes[3].TopMargin = ThemeGreenNoteResId;
-            noteThemes[3].BorderColor = this.Resources.GetColor(ThemeGreenNoteTxtClrId);
+            noteThemes[3].BackgroundResId = ThemeGreenNoteResId;
+            noteThemes[3].TextColor = this.Resources.GetColor(ThemeGreenNoteTxtClrId);
             noteThemes[3].LeftPadding = 40;
             noteThemes[3].BottomPadding = 40;
             noteThemes[3].RightPadding = 40;
@@ -305,8 +304,8 @@ namespace AppLib
 
             noteThemes[4] = new ButtonTheme();
             noteThemes[4].Label = "Classic Board";
-            noteThemes[4].TopMargin = ThemeClassicBoardResId;
-            noteThemes[4].BorderColor = this.Resources.GetColor(ThemeClassicBoardTxtClrId);
+            noteThemes[4].BackgroundResId = ThemeClassicBoardResId;
+            noteThemes[4].TextColor = this.Resources.GetColor(ThemeClassicBoardTxtClrId);
             noteThemes[4].LeftPadding = 40;
             noteThemes[4].BottomPadding = 40;
             noteThemes[4].RightPadding = 40;
@@ -314,8 +313,8 @@ namespace AppLib
 
             noteThemes[5] = new ButtonTheme();
             noteThemes[5].Label = "Black Board";
-            noteThemes[5].TopMargin = ThemeBlackBoardResId;
-            noteThemes[5].BorderColor = Color.White;
+            noteThemes[5].BackgroundResId = ThemeBlackBoardResId;
+            noteThemes[5].TextColor = Color.White;
             noteThemes[5].LeftPadding = 40;
             noteThemes[5].BottomPadding = 40;
             noteThemes[5].RightPadding = 40;
@@ -323,8 +322,8 @@ namespace AppLib
 
             noteThemes[6] = new ButtonTheme();
             noteThemes[6].Label = "Green Board";
-            noteThemes[6].TopMargin = ThemeGreenBoardResId;
-            noteThemes[6].BorderColor = Color.White;
+            noteThemes[6].BackgroundResId = ThemeGreenBoardResId;
+            noteThemes[6].TextColor = Color.White;
             noteThemes[6].LeftPadding = 40;
             noteThemes[6].BottomPadding = 40;
             noteThemes[6].RightPadding = 40;
@@ -334,9 +333,9 @@ namespace AppLib
             noteThemes[7].Label = "Cork Board";
             // Cork, brick and leather use mode 3. The resource must be a BitmapDrawable so that it
             // can be tiled, otherwise the cast in CreateMessageImage throws.
-            noteThemes[7].BorderWidth = 3;
-            noteThemes[7].TopMargin = ThemeCorkBoardResId;
-            noteThemes[7].BorderColor = this.Resources.GetColor(ThemeCorkBoardTxtClrId);
+            noteThemes[7].BackgroundMode = 3;
+            noteThemes[7].BackgroundResId = ThemeCorkBoardResId;
+            noteThemes[7].TextColor = this.Resources.GetColor(ThemeCorkBoardTxtClrId);
             noteThemes[7].LeftPadding = 40;
             noteThemes[7].BottomPadding = 40;
             noteThemes[7].RightPadding = 40;
@@ -344,8 +343,8 @@ namespace AppLib
 
             noteThemes[8] = new ButtonTheme();
             noteThemes[8].Label = "Calm Ivory";
-            noteThemes[8].TopMargin = ThemeCalmIvoryResId;
-            noteThemes[8].BorderColor = this.Resources.GetColor(ThemeCalmIvoryTxtClrId);
+            noteThemes[8].BackgroundResId = ThemeCalmIvoryResId;
+            noteThemes[8].TextColor = this.Resources.GetColor(ThemeCalmIvoryTxtClrId);
             noteThemes[8].LeftPadding = 40;
             noteThemes[8].BottomPadding = 40;
             noteThemes[8].RightPadding = 40;
@@ -353,8 +352,8 @@ namespace AppLib
 
             noteThemes[9] = new ButtonTheme();
             noteThemes[9].Label = "Bright Blue";
-            noteThemes[9].TopMargin = ThemeBrightBlueResId;
-            noteThemes[9].BorderColor = this.Resources.GetColor(ThemeBrightBlueTxtClrId);
+            noteThemes[9].BackgroundResId = ThemeBrightBlueResId;
+            noteThemes[9].TextColor = this.Resources.GetColor(ThemeBrightBlueTxtClrId);
             noteThemes[9].LeftPadding = 45;
             noteThemes[9].BottomPadding = 45;
             noteThemes[9].RightPadding = 45;
@@ -362,8 +361,8 @@ namespace AppLib
 
             noteThemes[10] = new ButtonTheme();
             noteThemes[10].Label = "Vintage Tile";
-            noteThemes[10].TopMargin = ThemeVintageResId;
-            noteThemes[10].BorderColor = this.Resources.GetColor(ThemeVintageTxtClrId);
+            noteThemes[10].BackgroundResId = ThemeVintageResId;
+            noteThemes[10].TextColor = this.Resources.GetColor(ThemeVintageTxtClrId);
             noteThemes[10].LeftPadding = 50;
             noteThemes[10].BottomPadding = 50;
             noteThemes[10].RightPadding = 50;
@@ -371,8 +370,8 @@ namespace AppLib
 
             noteThemes[11] = new ButtonTheme();
             noteThemes[11].Label = "Angel Pink";
-            noteThemes[11].TopMargin = ThemeAngelPinkResId;
-            noteThemes[11].BorderColor = this.Resources.GetColor(ThemeAngelPinkTxtClrId);
+            noteThemes[11].BackgroundResId = ThemeAngelPinkResId;
+            noteThemes[11].TextColor = this.Resources.GetColor(ThemeAngelPinkTxtClrId);
             noteThemes[11].LeftPadding = 40;
             noteThemes[11].BottomPadding = 40;
             noteThemes[11].RightPadding = 40;
@@ -380,8 +379,8 @@ namespace AppLib
 
             noteThemes[12] = new ButtonTheme();
             noteThemes[12].Label = "Elegant Strips";
-            noteThemes[12].TopMargin = ThemeElegantStripsResId;
-            noteThemes[12].BorderColor = this.Resources.GetColor(ThemeElegantStripsTxtClrId);
+            noteThemes[12].BackgroundResId = ThemeElegantStripsResId;
+            noteThemes[12].TextColor = this.Resources.GetColor(ThemeElegantStripsTxtClrId);
             noteThemes[12].LeftPadding = 35;
             noteThemes[12].BottomPadding = 35;
             noteThemes[12].RightPadding = 35;
@@ -389,8 +388,8 @@ namespace AppLib
 
             noteThemes[13] = new ButtonTheme();
             noteThemes[13].Label = "Vibrant";
-            noteThemes[13].TopMargin = ThemeVibrantResId;
-            noteThemes[13].BorderColor = this.Resources.GetColor(ThemeVibrantTxtClrId);
+            noteThemes[13].BackgroundResId = ThemeVibrantResId;
+            noteThemes[13].TextColor = this.Resources.GetColor(ThemeVibrantTxtClrId);
             noteThemes[13].LeftPadding = 40;
             noteThemes[13].BottomPadding = 40;
             noteThemes[13].RightPadding = 40;
@@ -398,8 +397,8 @@ namespace AppLib
 
             noteThemes[14] = new ButtonTheme();
             noteThemes[14].Label = "Vivid";
-            noteThemes[14].TopMargin = ThemeVividResId;
-            noteThemes[14].BorderColor = this.Resources.GetColor(ThemeVividTxtClrId);
+            noteThemes[14].BackgroundResId = ThemeVividResId;
+            noteThemes[14].TextColor = this.Resources.GetColor(ThemeVividTxtClrId);
             noteThemes[14].LeftPadding = 40;
             noteThemes[14].BottomPadding = 40;
             noteThemes[14].RightPadding = 40;
@@ -407,9 +406,9 @@ namespace AppLib
 
             noteThemes[15] = new ButtonTheme();
             noteThemes[15].Label = "Brick Wall";
-            noteThemes[15].BorderWidth = 3;
-            noteThemes[15].TopMargin = ThemeBrickWallResId;
-            noteThemes[15].BorderColor = this.Resources.GetColor(ThemeBrickWallTxtClrId);
+            noteThemes[15].BackgroundMode = 3;
+            noteThemes[15].BackgroundResId = ThemeBrickWallResId;
+            noteThemes[15].TextColor = this.Resources.GetColor(ThemeBrickWallTxtClrId);
             noteThemes[15].LeftPadding = 40;
             noteThemes[15].BottomPadding = 40;
             noteThemes[15].RightPadding = 40;
@@ -417,9 +416,9 @@ namespace AppLib
 
             noteThemes[16] = new ButtonTheme();
             noteThemes[16].Label = "Red Leather";
-            noteThemes[16].BorderWidth = 3;
-            noteThemes[16].TopMargin = ThemeRedLeatherResId;
-            noteThemes[16].BorderColor = this.Resources.GetColor(ThemeRedLeatherTxtClrId);
+            noteThemes[16].BackgroundMode = 3;
+            noteThemes[16].BackgroundResId = ThemeRedLeatherResId;
+            noteThemes[16].TextColor = this.Resources.GetColor(ThemeRedLeatherTxtClrId);
             noteThemes[16].LeftPadding = 40;
             noteThemes[16].BottomPadding = 40;
             noteThemes[16].RightPadding = 40;
@@ -608,7 +607,7 @@ namespace AppLib
             }
             result = false;
             TextPaint textPaint = new TextPaint();
-            textPaint.Color = theme.BorderColor;
+            textPaint.Color = theme.TextColor;
             textPaint.TextSize = fontSize;
             textPaint.TextAlign = Paint.Align.Left;
             textPaint.AntiAlias = true;
@@ -624,15 +623,15 @@ namespace AppLib
                 {
                     // A fixed 160 dpi keeps drawable scaling independent of the device density.
                     canvas.Density = 160;
-                    if (theme.BorderWidth == 2)
+                    if (theme.BackgroundMode == 2)
                     {
                         canvas.DrawColor(theme.BackgroundColor);
                     }
                     else
                     {
-                        if (theme.BorderWidth == 1)
+                        if (theme.BackgroundMode == 1)
                         {
-                            using (NinePatchDrawable ninePatchDrawable = (NinePatchDrawable)this.Resources.GetDrawable(theme.TopMargin))
+                            using (NinePatchDrawable ninePatchDrawable = (NinePatchDrawable)this.Resources.GetDrawable(theme.BackgroundResId))
                             {
                                 ninePatchDrawable.SetBounds(0, 0, width, height);
                                 ninePatchDrawable.Draw(canvas);
@@ -640,10 +639,10 @@ namespace AppLib
                         }
                         else
                         {
-                            if (theme.BorderWidth == 3)
+                            if (theme.BackgroundMode == 3)
                             {
                                 canvas.DrawColor(this.TipTileBorderColor);
-                                using (BitmapDrawable bitmapDrawable = (BitmapDrawable)this.Resources.GetDrawable(theme.TopMargin))
+                                using (BitmapDrawable bitmapDrawable = (BitmapDrawable)this.Resources.GetDrawable(theme.BackgroundResId))
                                 {
                                     // The 7 px inset leaves a frame of TipTileBorderColor around
                                     // the tiled texture.

@@ -5,11 +5,11 @@ namespace Ui.Styling
         /// <summary>
         /// No range is enforced; zero or negative values are stored as given.
         /// </summary>
-        private int borderWidth;
-        public int BorderWidth
+        private int backgroundMode;
+        public int BackgroundMode
         {
-            get { return this.borderWidth; }
-            set { this.borderWidth = value; }
+            get { return this.backgroundMode; }
+            set { this.backgroundMode = value; }
         }
 
         private string label;
@@ -19,11 +19,11 @@ namespace Ui.Styling
             set { this.label = value; }
         }
 
-        private int topMargin;
-        public int TopMargin
+        private int backgroundResId;
+        public int BackgroundResId
         {
-            get { return this.topMargin; }
-            set { this.topMargin = value; }
+            get { return this.backgroundResId; }
+            set { this.backgroundResId = value; }
         }
 
         private int leftPadding;
@@ -54,11 +54,11 @@ namespace Ui.Styling
             set { this.topPadding = value; }
         }
 
-        private Android.Graphics.Color borderColor;
-        public Android.Graphics.Color BorderColor
+        private Android.Graphics.Color textColor;
+        public Android.Graphics.Color TextColor
         {
-            get { return this.borderColor; }
-            set { this.borderColor = value; }
+            get { return this.textColor; }
+            set { this.textColor = value; }
         }
 
         private Android.Graphics.Color backgroundColor;
@@ -68,12 +68,12 @@ namespace Ui.Styling
             set { this.backgroundColor = value; }
         }
         /// <summary>
-        /// Only BorderWidth gets a start value, 1; the paddings and margin start at 0, Label at
-        /// null, and both colours at the default Color struct.
+        /// Only BackgroundMode gets a start value, 1; the paddings and the resource id start at 0,
+        /// Label at null, and both colours at the default Color struct.
         /// </summary>
         public ButtonTheme()
         {
-            this.BorderWidth = 1;
+            this.BackgroundMode = 1;
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace Ui.Styling
             return this.LeftPadding + this.RightPadding;
         }
         /// <summary>
-        /// Sums only BottomPadding and TopPadding; TopMargin is kept apart and is not counted.
+        /// Sums only BottomPadding and TopPadding.
         /// Example: top 4, bottom 6 gives 10.
         /// </summary>
         public int VerticalPadding()
