@@ -12,6 +12,7 @@ using Android.Widget;
 
 using Org.Apache.Cordova;
 using Org.Apache.Cordova.Engine;
+using Org.Json;
 
 using PxtDroidCore;
 using WebShell;
@@ -22,9 +23,6 @@ using Path = System.IO.Path;
 using Uri = Android.Net.Uri;
 
 using Tasks = System.Threading.Tasks;
-using Envelope = Org.Json.JSONArray;
-using Integer = System.Int32;
-using String = System.String;
 
 namespace AppLib
 {
@@ -284,11 +282,11 @@ namespace AppLib
         {
         }
 
-        public virtual void OnCaptureCameraImage(Integer imgWidth, Integer imgHeight, CallbackContext cb)
+        public virtual void OnCaptureCameraImage(int imgWidth, int imgHeight, CallbackContext cb)
         {
         }
 
-        public virtual void OnGetExistingImage(Integer imgWidth, Integer imgHeight, CallbackContext cb)
+        public virtual void OnGetExistingImage(int imgWidth, int imgHeight, CallbackContext cb)
         {
         }
 
@@ -316,11 +314,11 @@ namespace AppLib
         {
             try
             {
-                byte[] dk = Convert.FromBase64String(data);
-                byte[] Kld = Encoding.UTF8.GetBytes(GetPassphrase());
-                Kld = SHA256.Create().ComputeHash(Kld);
+                byte[] encryptedData = Convert.FromBase64String(data);
+                byte[] key = Encoding.UTF8.GetBytes(GetPassphrase());
+                key = SHA256.Create().ComputeHash(key);
 
-                byte[] decryptedData = DecryptBytes(dk, Kld);
+                byte[] decryptedData = DecryptBytes(encryptedData, key);
 
                 return Encoding.UTF8.GetString(decryptedData);
             }
@@ -666,7 +664,7 @@ namespace AppLib
             {
                 try
                 {
-                    Envelope emptyJSONArray = new Envelope();
+                    JSONArray emptyJSONArray = new JSONArray();
                     PluginResult pluginResult = new PluginResult(PluginResult.Status.Ok, emptyJSONArray);
                     pluginResult.KeepCallback = false;
                     cb.SendPluginResult(pluginResult);

@@ -30,7 +30,7 @@ namespace AppLib
 
 					Task.Run (() => {
 						if (androidFrag != null) {
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 								androidFrag.InitExit();
 							});
 						}
@@ -261,7 +261,7 @@ namespace AppLib
 
 						if (!string.IsNullOrEmpty (strURL)) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.OpenUrlInDocViewer (strURL);
 
@@ -285,7 +285,7 @@ namespace AppLib
 
 					if (androidFrag != null) {
 
-						((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+						androidFrag.RootActivity.RunOnUiThread(() => {
 
 							if (args.Length () == 9) {
 
@@ -352,7 +352,7 @@ namespace AppLib
 
 						if(androidFrag != null) { 
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.InitDeleteCache(callbackContext); 
 
@@ -368,7 +368,7 @@ namespace AppLib
 
 						if (androidFrag != null) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.SetClipboardText (args.GetString (0), callbackContext);
 
@@ -384,7 +384,7 @@ namespace AppLib
 
 						if (androidFrag != null) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.GetClipboardText (callbackContext);
 
@@ -412,7 +412,7 @@ namespace AppLib
 
 						if (!string.IsNullOrEmpty(base64Text)) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.InitMessageUsingFile(base64Text);
 
@@ -440,7 +440,7 @@ namespace AppLib
 
 						if (!string.IsNullOrEmpty(base64Text)) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.InitMessageUsingGallery(base64Text);
 
@@ -468,7 +468,7 @@ namespace AppLib
 
 						if (!string.IsNullOrEmpty(base64Text)) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.InitTextMessage(base64Text);
 
@@ -496,7 +496,7 @@ namespace AppLib
 
 						if (!string.IsNullOrEmpty (base64Url)) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.ShareText (base64Url);
 
@@ -524,7 +524,7 @@ namespace AppLib
 
 						if (!string.IsNullOrEmpty (base64Url)) {
 
-							((Activity)androidFrag.RootActivity).RunOnUiThread(() => {
+							androidFrag.RootActivity.RunOnUiThread(() => {
 
 								androidFrag.OpenExternalB64EncodedUrl (base64Url);
 

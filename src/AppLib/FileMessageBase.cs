@@ -129,12 +129,10 @@ namespace AppLib
 
                 File.WriteAllBytes(dstFilePath, data.DataArray);
 
-                FileMessageBase ThisActivity = this;
-
                 alertDialog = new SimpleAlertDialog(this, -1, string.Concat(txt, "با ارسال فایل ", fileName, " موافقید؟"));
                 alertDialog.SetPositiveButton("تایید", new EventHandler<DialogClickEventArgs>((sender, e) =>
                 {
-                    SendFile(ThisActivity, fileName, dstFilePath);
+                    SendFile(this, fileName, dstFilePath);
                     alertDialog = null;
                 }));
                 alertDialog.SetNegativeButton("انصراف", new EventHandler<DialogClickEventArgs>(OnSendFileCancelled));

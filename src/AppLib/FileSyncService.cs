@@ -37,7 +37,6 @@ namespace AppLib
         /// <summary>
         /// Service's overridden exit function.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void ExitService()
         {
             base.ExitService();
@@ -45,7 +44,6 @@ namespace AppLib
             // Dropping the request reference means a later cancel finds no request to abort once
             // the service has exited.
             this.m_MainAppState.WebRequestFileSync.WebReq = null;
-            return;
         }
 
 
@@ -54,7 +52,6 @@ namespace AppLib
         /// </summary>
         /// <param name="postId">Post identifier.</param>
         /// <param name="startId">Start identifier.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void AddTask(String postId, int startId)
         {
             lock (this.Locker)
@@ -107,8 +104,6 @@ namespace AppLib
 
                 this.LatestStartId = startId;
             }
-
-            return;
         }
 
 
@@ -116,7 +111,6 @@ namespace AppLib
         /// Removes the task.
         /// </summary>
         /// <returns>The task.</returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public bool RemoveTask()
         {
             // Returns false only when the queue is empty after the head is removed, which tells
@@ -127,13 +121,13 @@ namespace AppLib
             {
                 if (this.m_TasksInQueue.Count > 0)
                 {
-                    var PostId = this.m_TasksInQueue[0];
+                    var postId = this.m_TasksInQueue[0];
                     // The head is removed only after the worker has finished with it, so while it
                     // downloads it stays at index 0 and CancelTask can recognise it as the current
                     // task.
                     this.m_TasksInQueue.RemoveAt(0);
 
-                    this.m_Dal.ExecuteScalerValue<int>(StringDecoder.DecodeString(3554), PostId);
+                    this.m_Dal.ExecuteScalerValue<int>(StringDecoder.DecodeString(3554), postId);
                 }
 
                 // An empty queue exits the service from inside the lock, so no add can slip in
@@ -160,23 +154,16 @@ namespace AppLib
         /// </summary>
         /// <param name="postId">Post identifier.</param>
         /// <param name="startId">Start identifier.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void CancelTask(String postId, int startId)
         {
-            Object locker = this.Locker;
-
-            bool gotLock = false;
-
-            try
+            lock (this.Locker)
             {
-                System.Threading.Monitor.Enter(locker, ref gotLock);
-
                 var taskSlot = -1;
-                for (var taskSlotN = 0; taskSlotN < this.m_TasksInQueue.Count; taskSlotN++)
+                for (var i = 0; i < this.m_TasksInQueue.Count; i++)
                 {
-                    if (this.m_TasksInQueue[taskSlotN] == postId)
+                    if (this.m_TasksInQueue[i] == postId)
                     {
-                        taskSlot = taskSlotN;
+                        taskSlot = i;
                         break;
                     }
                 }
@@ -186,11 +173,11 @@ namespace AppLib
                 if (taskSlot <= -1)
                 {
                     // Not found
-                    var targetPost2 = this.m_Dal.GetItem<Post>(postId);
+                    var targetPost = this.m_Dal.GetItem<Post>(postId);
 
-                    targetPost2.State = -1;
-                    this.m_Dal.SaveItem<Post>(targetPost2);
-                    this.DownloadProgressMessageHandler(targetPost2.Key, -1);
+                    targetPost.State = -1;
+                    this.m_Dal.SaveItem<Post>(targetPost);
+                    this.DownloadProgressMessageHandler(targetPost.Key, -1);
                 }
                 else if (taskSlot == 0 && this.ServiceThread != null)
                 {
@@ -237,20 +224,12 @@ namespace AppLib
 
                 this.LatestStartId = startId;
             }
-            finally
-            {
-                if (gotLock)
-                    System.Threading.Monitor.Exit(locker);
-            }
-
-            return;
         }
 
 
         /// <summary>
         /// "The Thread Function" for File Sync service
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void ThreadFunction()
         {
             while (true)
@@ -278,7 +257,6 @@ namespace AppLib
         /// <summary>
         /// Raises the create event.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override void OnCreate()
         {
             base.OnCreate();
@@ -295,7 +273,6 @@ namespace AppLib
         /// <param name="intent">Intent.</param>
         /// <param name="flags">Flags.</param>
         /// <param name="startId">Start identifier.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public override StartCommandResult OnStartCommand(Intent intent, StartCommandFlags flags, int startId)
         {
             var app = (PxtDroidCore.Application)this.Application;
@@ -325,7 +302,6 @@ namespace AppLib
         /// </summary>
         /// <param name="postId">Post identifier.</param>
         /// <param name="percentageCompleted">Percentage completed.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public void DownloadProgressMessageHandler(String postId, int percentageCompleted)
         {
             // Positive progress is capped at 99, so the interface shows 100 only through the final
@@ -349,7 +325,6 @@ namespace AppLib
         /// </summary>
         /// <returns>Always <c>true</c>.</returns>
         /// <param name="target">Target.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private bool ProcessIncomingAttachment(Post target)
         {
             target.State = -4;
@@ -402,13 +377,7 @@ namespace AppLib
                             {
                                 player.SetDataSource(filePath);
 
-                                // This loop always runs exactly once, because it breaks right
-                                // after Prepare.
-                                while (true)
-                                {
-                                    player.Prepare();
-                                    break;
-                                }
+                                player.Prepare();
 
                                 // The duration is saved with the state change below, in the same
                                 // SaveItem call.
@@ -431,7 +400,7 @@ namespace AppLib
             else
             {
                 // Status 416 is treated like success.
-                if ((int)status == 416)
+                if (status == HttpStatusCode.RequestedRangeNotSatisfiable)
                 {
                     target.State = -2;
                     this.m_Dal.SaveItem<Post>(target);
@@ -454,7 +423,6 @@ namespace AppLib
         /// </summary>
         /// <returns>The file checksum.</returns>
         /// <param name="filePath">File path.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static String GetFileChecksum(String filePath)
         {
             String ret = String.Empty;

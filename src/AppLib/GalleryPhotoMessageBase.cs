@@ -173,8 +173,6 @@ namespace AppLib
 	        // then end the screen themselves.
 	        bool finishActivity = true;
 
-	        GalleryPhotoMessageBase ThisActivity = this;
-
 	        base.OnActivityResult(requestCode, resultCode, data);
 
 	        if ((requestCode == 2)
@@ -183,7 +181,7 @@ namespace AppLib
 	        {
 		        if (data.Data != null)
 		        {
-			        filePath = FileUtils.GetAbsoluteFilePathFromUri(data.Data, ThisActivity);
+			        filePath = FileUtils.GetAbsoluteFilePathFromUri(data.Data, this);
 			        if (!string.IsNullOrEmpty(filePath))
 			        {
 				        if (File.Exists(filePath))
@@ -198,7 +196,7 @@ namespace AppLib
 					        if ((fileExt != ".jpg") && (fileExt != ".png")
 						        && (fileExt != ".jpeg"))
 					        {
-						        Toast.MakeText(ThisActivity.Application, Resource.String.str_send_img_msg_invalid_img_fili,
+						        Toast.MakeText(Application, Resource.String.str_send_img_msg_invalid_img_fili,
 							        ToastLength.Short).Show();
 					        }
 					        else
@@ -209,13 +207,13 @@ namespace AppLib
 						        // same name.
 						        imageFileName = utcDt.ToString("yyyyMMddHHmmss") + fileExt;
 
-						        dstImgFilePath = System.IO.Path.Combine(ThisActivity.TempStoragePath,
+						        dstImgFilePath = System.IO.Path.Combine(TempStoragePath,
 							        imageFileName);
 
 						        FileUtils.CopyFile(filePath,
 							        dstImgFilePath, true, false, true);
 
-						        PxtDroidCore.StrictProgressIndicator copyProgInd = new PxtDroidCore.StrictProgressIndicator(ThisActivity);
+						        PxtDroidCore.StrictProgressIndicator copyProgInd = new PxtDroidCore.StrictProgressIndicator(this);
 						        copyProgInd.Show(Resource.String.str_progress_task_importing_img);
 						        // Compression runs off the UI thread and rewrites the copied file
 						        // in place. The size limit in SendImage applies to the compressed
@@ -230,7 +228,7 @@ namespace AppLib
 						        String tnImgNewFileName = utcDt.ToString("yyyyMMddHHmmss")
 							        + "_thumb" + fileExt;
 
-						        dstTnImgFilePath = System.IO.Path.Combine(ThisActivity.TempStoragePath,
+						        dstTnImgFilePath = System.IO.Path.Combine(TempStoragePath,
 							        tnImgNewFileName);
 
 						        Bitmap tnBmp = await Imaging.DecodeBitmapAsync(dstImgFilePath);
@@ -245,11 +243,11 @@ namespace AppLib
 						        // finishActivity stays true and the screen closes.
 						        if (IsOnResumeCompleted)
 						        {
-							        this.messagePromptDialog = new SimpleAlertDialog(ThisActivity, -1, Application.Resources.GetString(Resource.String.str_send_photo_message));
+							        this.messagePromptDialog = new SimpleAlertDialog(this, -1, Application.Resources.GetString(Resource.String.str_send_photo_message));
 							        messagePromptDialog.SetPositiveButton(Resource.String.str_ok,
 								        delegate
 								        {
-									        SendImage(ThisActivity, imageFileName, dstImgFilePath, dstTnImgFilePath);
+									        SendImage(this, imageFileName, dstImgFilePath, dstTnImgFilePath);
 									        // The bitmap is disposed only here or in the cancel
 									        // handler, because the preview uses it until a button
 									        // is pressed.
@@ -268,11 +266,11 @@ namespace AppLib
 
 									        tnBmp?.Dispose();
 									        this.messagePromptDialog = null;
-									        ThisActivity.Finish();
+									        Finish();
 								        });
 
-							        View promptParentView = LayoutInflater.From(ThisActivity).Inflate(ThisActivity.ImagePostPromptResId, null);
-							        promptParentView.FindViewById<ImageView>(ThisActivity.ImgPromptResId).SetImageBitmap(tnBmp);
+							        View promptParentView = LayoutInflater.From(this).Inflate(ImagePostPromptResId, null);
+							        promptParentView.FindViewById<ImageView>(ImgPromptResId).SetImageBitmap(tnBmp);
 							        messagePromptDialog.Display(false, promptParentView);
 							        finishActivity = false;
 						        }
@@ -280,20 +278,20 @@ namespace AppLib
 				        }
 				        else
 				        {
-					        Toast.MakeText(ThisActivity.Application, Resource.String.str_send_img_msg_invalid_img_filen,
+					        Toast.MakeText(Application, Resource.String.str_send_img_msg_invalid_img_filen,
 						        ToastLength.Short).Show();
 				        }
 			        }
 			        else
 			        {
-				        Toast.MakeText(ThisActivity.Application, Resource.String.str_send_img_msg_unable_get_img_path,
+				        Toast.MakeText(Application, Resource.String.str_send_img_msg_unable_get_img_path,
 					        ToastLength.Short).Show();
 			        }
 		        }
 	        }
 
 	        if (finishActivity)
-		        ThisActivity.Finish();
+		        Finish();
         }
 
         private async void SendImage(PxtDroidCore.Activity activity, string imgFileName, string imgFilePath, string tnImgFilePath)

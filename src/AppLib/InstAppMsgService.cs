@@ -26,7 +26,6 @@ namespace AppLib
         /// Initializes a new instance of the
         /// <see cref="AppLib.InstAppMsgService"/> class.
         /// </summary>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public InstAppMsgService() : base(StringDecoder.DecodeString(3712)) { }
 
 
@@ -34,7 +33,6 @@ namespace AppLib
         /// Processing intent
         /// </summary>
         /// <param name="intent">Intent.</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void OnHandleIntent(Intent intent)
         {
             base.OnHandleIntent(intent);
@@ -65,7 +63,7 @@ namespace AppLib
                         clauseAdditionMemSend = StringDecoder.DecodeString(3916) + altSenderId.Replace("'", "''") + StringDecoder.DecodeString(3984);
                     }
 
-                    var appMessagesForDeletion = (this.m_MainAppState.InstDal as InstituteDal).QueryRecords<Post>(clauseAdditionMemSend);
+                    var appMessagesForDeletion = this.m_MainAppState.InstDal.QueryRecords<Post>(clauseAdditionMemSend);
 
                     var messageFilesFolderPath = System.IO.Path.Combine(this.m_MainAppState.MessageFilesPath);
                     var messageThumbnailsFolderPath = System.IO.Path.Combine(this.m_MainAppState.ThumbnailImagesPath);
@@ -109,7 +107,7 @@ namespace AppLib
                         deleteMemSendRecordSql = StringDecoder.DecodeString(4052) + altSenderId.Replace("'", "''") + StringDecoder.DecodeString(3984);
                     }
 
-                    (this.m_MainAppState.InstDal as InstituteDal).ExecuteScalerValue<int>(deleteMemSendRecordSql);
+                    this.m_MainAppState.InstDal.ExecuteScalerValue<int>(deleteMemSendRecordSql);
                     Global.ResetUnreadMessageCount();
 
                     // Send message to the App
@@ -125,7 +123,7 @@ namespace AppLib
                 {
                     var alclause = StringDecoder.DecodeString(3876);
 
-                    var appMessagesForDeletion = (this.m_MainAppState.InstDal as InstituteDal).QueryRecords<Post>(alclause);
+                    var appMessagesForDeletion = this.m_MainAppState.InstDal.QueryRecords<Post>(alclause);
 
                     var messageFilesFolderPath = System.IO.Path.Combine(this.m_MainAppState.MessageFilesPath);
                     var messageThumbnailsFolderPath = System.IO.Path.Combine(this.m_MainAppState.ThumbnailImagesPath);
@@ -154,9 +152,9 @@ namespace AppLib
 
                     var deleteAppMessageSql = StringDecoder.DecodeString(3990);
 
-                    (this.m_MainAppState.InstDal as InstituteDal).ExecuteScalerValue<int>(deleteAppMessageSql);
-                    (this.m_MainAppState.InstDal as InstituteDal).ExecuteScalerValue<int>(StringDecoder.DecodeString(4200));
-                    (this.m_MainAppState.InstDal as InstituteDal).ExecuteScalerValue<int>(StringDecoder.DecodeString(4248));
+                    this.m_MainAppState.InstDal.ExecuteScalerValue<int>(deleteAppMessageSql);
+                    this.m_MainAppState.InstDal.ExecuteScalerValue<int>(StringDecoder.DecodeString(4200));
+                    this.m_MainAppState.InstDal.ExecuteScalerValue<int>(StringDecoder.DecodeString(4248));
                     Global.ResetUnreadMessageCount();
 
                     // Resets a stored preference once everything has been wiped.

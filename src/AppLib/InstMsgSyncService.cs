@@ -55,7 +55,7 @@ namespace AppLib
             {
                 // Connection type 0 means offline. The connectivity receiver is enabled so that a
                 // later network change can start the sync again.
-                if (Global.GetInternetConnectionType() == 0)
+                if (Global.GetInternetConnectionType() == ConnectionType.None)
                 {
                     if (intent.GetStringExtra("EventType") == "INTERNETCONNECTIONCHANGED")
                     {
@@ -88,7 +88,7 @@ namespace AppLib
                 {
                     if (ServiceCommand == "RecMsg")
                     {
-                        if (Global.GetInternetConnectionType() != 0)
+                        if (Global.GetInternetConnectionType() != ConnectionType.None)
                         {
                             ProcessClientUpdatedMessage(intent.GetStringExtra("EventType") == "INTERNETCONNECTIONCHANGED");
                         }
@@ -158,12 +158,12 @@ namespace AppLib
             // The new URLs are saved, so later passes skip this request.
             if (_appState.InstDal != null)
             {
-                var si = ((InstituteDal)_appState.InstDal).GetItem<SyncState>("SYS_SRC");
+                var si = _appState.InstDal.GetItem<SyncState>("SYS_SRC");
                 si.Key = "SYS_SRC";
                 si.Source = urlRequest.Out.url;
                 si.PublicSource = urlRequest.Out.publicurl;
 
-                ((InstituteDal)_appState.InstDal).SaveItem(si);
+                _appState.InstDal.SaveItem(si);
             }
             update = urlRequest.Out.url;
             updatepublic = urlRequest.Out.publicurl;
@@ -316,16 +316,16 @@ namespace AppLib
                         // fetched in this pass.
                         if (indexToken != baseIndex)
                         {
-                            var inti = eventKey.Split(';');
+                            var keyParts = eventKey.Split(';');
                             // The key's first part starts with a yyyyMMddHHmm stamp; the stored
                             // token is moved back one day from it, so the next fetch asks again
                             // for a day of events. For example, stamp 202001021230 gives token
                             // 202001011230. Keys without a ';' or a parsable stamp leave the token
                             // unchanged.
-                            if (inti.Length > 1 && inti[0].Length >= 12 && DateTime.TryParseExact(inti[0].Substring(0, 12), "yyyyMMddHHmm", null, DateTimeStyles.None, out var temporaryTimeString))
+                            if (keyParts.Length > 1 && keyParts[0].Length >= 12 && DateTime.TryParseExact(keyParts[0].Substring(0, 12), "yyyyMMddHHmm", null, DateTimeStyles.None, out var stamp))
                             {
-                                temporaryTimeString = temporaryTimeString.Subtract(TimeSpan.FromDays(1));
-                                syncState.IndexToken = temporaryTimeString.ToString("yyyyMMddHHmm");
+                                stamp = stamp.Subtract(TimeSpan.FromDays(1));
+                                syncState.IndexToken = stamp.ToString("yyyyMMddHHmm");
                             }
                         }
 
@@ -386,11 +386,11 @@ namespace AppLib
                         syncState.PublicLastSyncToken = eventKey;
                         if (publicIndexToken != publicBaseIndex)
                         {
-                            var inti = eventKey.Split(';');
-                            if (inti.Length > 1 && inti[0].Length >= 12 && DateTime.TryParseExact(inti[0].Substring(0, 12), "yyyyMMddHHmm", null, DateTimeStyles.None, out var temporaryTimeString))
+                            var keyParts = eventKey.Split(';');
+                            if (keyParts.Length > 1 && keyParts[0].Length >= 12 && DateTime.TryParseExact(keyParts[0].Substring(0, 12), "yyyyMMddHHmm", null, DateTimeStyles.None, out var stamp))
                             {
-                                temporaryTimeString = temporaryTimeString.Subtract(TimeSpan.FromDays(1));
-                                syncState.PublicIndexToken = temporaryTimeString.ToString("yyyyMMddHHmm");
+                                stamp = stamp.Subtract(TimeSpan.FromDays(1));
+                                syncState.PublicIndexToken = stamp.ToString("yyyyMMddHHmm");
                             }
                         }
 
@@ -486,24 +486,24 @@ namespace AppLib
             var ret = WEB_GIVEUP;
 
             // The key is "id;command[;more]". The command picks the handling below.
-            var keyOnly = keys[1];
+            var command = keys[1];
             // DEL removes a stored post. If no post exists, there is nothing to do.
-            if (keyOnly == "DEL")
+            if (command == "DEL")
             {
                 if (_instDal.GetItem<Post>(keys[0]).ID == 0)
                     return WEB_SUCCESS;
 
                 _instDal.ExecuteScalerValue<int>("DELETE FROM Post WHERE Key=?", keys[0]);
-                var somePendingChk = _instDal.ExecuteScalerValue<int>("SELECT COUNT(1) FROM SyncUpdate WHERE [Key] LIKE '%M&%' OR [Key]=?", keys[0]);
+                var pendingCount = _instDal.ExecuteScalerValue<int>("SELECT COUNT(1) FROM SyncUpdate WHERE [Key] LIKE '%M&%' OR [Key]=?", keys[0]);
                 // Gives up, so the caller counts a retry, when no "M&" key and no key equal to the
                 // post id are still queued.
-                if (somePendingChk < 1)
+                if (pendingCount < 1)
                     return WEB_GIVEUP;
 
                 return WEB_SUCCESS;
             }
 
-            if (keyOnly == "MESSAGE")
+            if (command == "MESSAGE")
             {
                 // The post is already stored, so nothing is downloaded.
                 if (_instDal.GetItem<Post>(keys[0]).ID != 0)
@@ -636,7 +636,7 @@ namespace AppLib
                     {
                         var networkType = Global.GetInternetConnectionType();
                         // Connection type 0 means no connection, so no download is started.
-                        if (networkType != 0 && (priority == 1 || (priority == 2 && networkType == 2) || (priority == 3 && networkType == 1)))
+                        if (networkType != ConnectionType.None && (priority == 1 || (priority == 2 && networkType == ConnectionType.WiFi) || (priority == 3 && networkType == ConnectionType.Mobile)))
                         {
                             var intent = new Intent(this, typeof(FileSyncService));
                             intent.PutExtra(global::Resources.StringDecoder.DecodeString(3498), global::Resources.StringDecoder.DecodeString(3652));
@@ -653,7 +653,7 @@ namespace AppLib
                 return ret;
             }
 
-            if (keyOnly == "S-RID")
+            if (command == "S-RID")
             {
                 // S-RID needs a message part. A missing part drops the key.
                 if (keys.Length < 3)

@@ -655,7 +655,7 @@ namespace AppLib
                     }
                     // BottomPadding is used as the top offset. Every theme sets equal top and
                     // bottom padding, so the text starts at the top padding.
-                    canvas.Translate((float)theme.LeftPadding, (float)theme.BottomPadding);
+                    canvas.Translate(theme.LeftPadding, theme.BottomPadding);
                     staticLayout.Draw(canvas);
                     result = Imaging.CompressBitmapToFileEx(image, imgFilePath, Bitmap.CompressFormat.Jpeg, 70);
                 }

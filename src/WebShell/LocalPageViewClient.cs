@@ -61,22 +61,22 @@ namespace WebShell
             return "YOUR_PASSPHRASE";
         }
 
-        public override bool ShouldOverrideUrlLoading(WebView e, string v)
+        public override bool ShouldOverrideUrlLoading(WebView view, string url)
         {
-            if (v.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
+            if (url.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
                 return false;
 
             if (fragment != null)
             {
-                fragment.OpenExternalUrl(v);
+                fragment.OpenExternalUrl(url);
             }
 
             return true;
         }
 
-        public override bool ShouldOverrideUrlLoading(WebView e, IWebResourceRequest v)
+        public override bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request)
         {
-            string url = v.Url.ToString();
+            string url = request.Url.ToString();
 
             while (url.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
             {
@@ -96,27 +96,27 @@ namespace WebShell
             return true;
         }
 
-        public override void OnReceivedSslError(WebView e, Android.Webkit.SslErrorHandler v, Android.Net.Http.SslError x)
+        public override void OnReceivedSslError(WebView view, Android.Webkit.SslErrorHandler handler, Android.Net.Http.SslError error)
         {
-            v.Cancel();
+            handler.Cancel();
         }
 
-        public override void OnPageFinished(WebView e, string v)
+        public override void OnPageFinished(WebView view, string url)
         {
-            base.OnPageFinished(e, v);
+            base.OnPageFinished(view, url);
 
-            if (v == homePageUrl)
+            if (url == homePageUrl)
             {
                 homePageHandler();
             }
         }
 
-        public override WebResourceResponse ShouldInterceptRequest(WebView e, string v)
+        public override WebResourceResponse ShouldInterceptRequest(WebView view, string url)
         {
-            if (!v.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
+            if (!url.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
                 return null;
 
-            string fileName = new Uri(v.Substring("exApp:".Length)).AbsolutePath;
+            string fileName = new Uri(url.Substring("exApp:".Length)).AbsolutePath;
 
             byte[] buffer = null;
 

@@ -32,9 +32,9 @@ namespace App.Web
             return _baseUrl;
         }
 
-        public void SetBaseUrl(string e)
+        public void SetBaseUrl(string value)
         {
-            _baseUrl = e;
+            _baseUrl = value;
         }
 
         public string GetLoginUrl()
@@ -42,9 +42,9 @@ namespace App.Web
             return _loginUrl;
         }
 
-        public void SetLoginUrl(string e)
+        public void SetLoginUrl(string value)
         {
-            _loginUrl = e;
+            _loginUrl = value;
         }
 
         public string GetDefaultDownloadFileName()
@@ -52,9 +52,9 @@ namespace App.Web
             return _defaultDownloadFileName;
         }
 
-        public void SetDefaultDownloadFileName(string e)
+        public void SetDefaultDownloadFileName(string value)
         {
-            _defaultDownloadFileName = e;
+            _defaultDownloadFileName = value;
         }
 
         public string GetFileDownloadTitle()
@@ -62,9 +62,9 @@ namespace App.Web
             return _fileDownloadTitle;
         }
 
-        public void SetFileDownloadTitle(string e)
+        public void SetFileDownloadTitle(string value)
         {
-            _fileDownloadTitle = e;
+            _fileDownloadTitle = value;
         }
 
         public List<string> GetUrlSchemes()
@@ -72,27 +72,27 @@ namespace App.Web
             return _urlSchemes;
         }
 
-        public void SetUrlSchemes(List<string> e)
+        public void SetUrlSchemes(List<string> value)
         {
-            _urlSchemes = e;
+            _urlSchemes = value;
         }
 
-        public AppWebViewClient(SystemWebViewEngine e, AppWebFragment v) : base(e)
+        public AppWebViewClient(SystemWebViewEngine engine, AppWebFragment fragment) : base(engine)
         {
-            WebFragment = v;
+            WebFragment = fragment;
         }
 
         /// <summary>
         /// Returns false to let the web view load the link itself, true when the link was handed to
         /// WebFragment instead.
         /// </summary>
-        public override bool ShouldOverrideUrlLoading(WebView e, string v)
+        public override bool ShouldOverrideUrlLoading(WebView view, string url)
         {
             // first look for the scheme
-            var handle = v.Contains("://");
+            var handle = url.Contains("://");
             // if no scheme then check for custom scheme
             if (!handle && _urlSchemes != null) foreach (var t in _urlSchemes)
-                if (v.StartsWith(t, StringComparison.OrdinalIgnoreCase))
+                if (url.StartsWith(t, StringComparison.OrdinalIgnoreCase))
                 {
                     handle = true;
                     break;
@@ -101,13 +101,13 @@ namespace App.Web
             // Links ending in .apk (with trailing slash variants) are never loaded in place, so
             // package downloads always reach the external handler.
             if (handle)
-                if (v.EndsWith(".apk", StringComparison.OrdinalIgnoreCase) ||
-                    v.EndsWith(".apk/", StringComparison.OrdinalIgnoreCase) ||
-                    v.EndsWith(".apk?/", StringComparison.OrdinalIgnoreCase) ||
-                    v.EndsWith(".apk//", StringComparison.OrdinalIgnoreCase) ||
-                    v.EndsWith("{unreadable-suffix-5}", StringComparison.OrdinalIgnoreCase) ||
-                    v.EndsWith("{unreadable-suffix-6}", StringComparison.OrdinalIgnoreCase) ||
-                    v.EndsWith("{unreadable-suffix-7}", StringComparison.OrdinalIgnoreCase))
+                if (url.EndsWith(".apk", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(".apk/", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(".apk?/", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(".apk//", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith("{unreadable-suffix-5}", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith("{unreadable-suffix-6}", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith("{unreadable-suffix-7}", StringComparison.OrdinalIgnoreCase))
                     handle = false;
 
             if (handle)
@@ -116,41 +116,41 @@ namespace App.Web
             // With no fragment the link is still reported as handled, so it is dropped rather than
             // loaded.
             if (WebFragment != null)
-                WebFragment.OpenExternalUrl(v);
+                WebFragment.OpenExternalUrl(url);
             return true;
         }
 
         /// <summary>
         /// Same rules as the string overload, applied to the request's URL text; keep both in step.
         /// </summary>
-        public override bool ShouldOverrideUrlLoading(WebView e, IWebResourceRequest v)
+        public override bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request)
         {
-            var u = v.Url.ToString();
+            var url = request.Url.ToString();
             // first look for the scheme
-            var handle = u.Contains("://");
+            var handle = url.Contains("://");
             // if no scheme then check for custom scheme
             if (!handle && _urlSchemes != null) foreach (var t in _urlSchemes)
-                if (u.StartsWith(t, StringComparison.OrdinalIgnoreCase))
+                if (url.StartsWith(t, StringComparison.OrdinalIgnoreCase))
                 {
                     handle = true;
                     break;
                 }
 
             if (handle)
-                if (u.EndsWith(".apk", StringComparison.OrdinalIgnoreCase) ||
-                    u.EndsWith(".apk/", StringComparison.OrdinalIgnoreCase) ||
-                    u.EndsWith(".apk?/", StringComparison.OrdinalIgnoreCase) ||
-                    u.EndsWith(".apk//", StringComparison.OrdinalIgnoreCase) ||
-                    u.EndsWith("{unreadable-suffix-5}", StringComparison.OrdinalIgnoreCase) ||
-                    u.EndsWith("{unreadable-suffix-6}", StringComparison.OrdinalIgnoreCase) ||
-                    u.EndsWith("{unreadable-suffix-7}", StringComparison.OrdinalIgnoreCase))
+                if (url.EndsWith(".apk", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(".apk/", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(".apk?/", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith(".apk//", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith("{unreadable-suffix-5}", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith("{unreadable-suffix-6}", StringComparison.OrdinalIgnoreCase) ||
+                    url.EndsWith("{unreadable-suffix-7}", StringComparison.OrdinalIgnoreCase))
                     handle = false;
 
             if (handle)
                 return false;
 
             if (WebFragment != null)
-                WebFragment.OpenExternalUrl(u);
+                WebFragment.OpenExternalUrl(url);
 
             return true;
         }
@@ -158,40 +158,40 @@ namespace App.Web
         /// <summary>
         /// The callback receives the URL of the failed request before base handling runs.
         /// </summary>
-        public override void OnReceivedError(WebView e, IWebResourceRequest v, WebResourceError x)
+        public override void OnReceivedError(WebView view, IWebResourceRequest request, WebResourceError error)
         {
-            if (InternetErrorCallback != null) InternetErrorCallback(v.Url.ToString());
+            if (InternetErrorCallback != null) InternetErrorCallback(request.Url.ToString());
 
-            base.OnReceivedError(e, v, x);
+            base.OnReceivedError(view, request, error);
         }
 
         /// <summary>
         /// Every certificate error cancels the load; the page is never shown over a failing
         /// certificate.
         /// </summary>
-        public override void OnReceivedSslError(WebView e, SslErrorHandler v, SslError x)
+        public override void OnReceivedSslError(WebView view, SslErrorHandler handler, SslError error)
         {
-            v.Cancel();
+            handler.Cancel();
         }
 
-        public override void OnPageStarted(WebView e, string v, Bitmap x)
+        public override void OnPageStarted(WebView view, string url, Bitmap favicon)
         {
-            base.OnPageStarted(e, v, x);
+            base.OnPageStarted(view, url, favicon);
             if (PageStartCallback != null)
-                PageStartCallback(v);
+                PageStartCallback(url);
         }
 
-        public override void OnPageFinished(WebView e, string v)
+        public override void OnPageFinished(WebView view, string url)
         {
-            base.OnPageFinished(e, v);
+            base.OnPageFinished(view, url);
             if (PageFinishCallback != null)
-                PageFinishCallback(v);
+                PageFinishCallback(url);
         }
 
         /// <summary>
         /// Returning null lets every request load normally.
         /// </summary>
-        public override WebResourceResponse ShouldInterceptRequest(WebView e, string v)
+        public override WebResourceResponse ShouldInterceptRequest(WebView view, string url)
         {
             return null;
         }
