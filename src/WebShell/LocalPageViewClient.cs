@@ -78,19 +78,12 @@ namespace WebShell
         {
             string url = request.Url.ToString();
 
-            while (url.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
-            {
+            if (url.StartsWith("exApp:http", StringComparison.OrdinalIgnoreCase))
                 return false;
-            }
 
-            while (true)
+            if (fragment != null)
             {
-                if (fragment != null)
-                {
-                    fragment.OpenExternalUrl(url);
-                }
-
-                break;
+                fragment.OpenExternalUrl(url);
             }
 
             return true;
@@ -120,31 +113,25 @@ namespace WebShell
 
             byte[] buffer = null;
 
-            while (true)
+            if (fileName == "/index.html")
             {
-                if (fileName == "/index.html")
+                try
                 {
-                    try
-                    {
-                        buffer = System.IO.File.ReadAllBytes(Path.Combine(appDataDir, "index.html"));
-                    }
-                    catch (System.Exception ex)
-                    {
-
-                    }
+                    buffer = System.IO.File.ReadAllBytes(Path.Combine(appDataDir, "index.html"));
                 }
-
-                if (buffer != null)
+                catch (System.Exception ex)
                 {
-                    break;
-                }
 
+                }
+            }
+
+            if (buffer == null)
+            {
                 string encryptedFileName = string.Empty;
 
-                while (_AppFilesMap != null)
+                if (_AppFilesMap != null)
                 {
                     _AppFilesMap.TryGetValue(fileName, out encryptedFileName);
-                    break;
                 }
 
                 if (!string.IsNullOrEmpty(encryptedFileName))
@@ -154,41 +141,36 @@ namespace WebShell
                 {
                     return new WebResourceResponse("text/html", "UTF-8", new MemoryStream(System.Text.Encoding.UTF8.GetBytes("")));
                 }
-
-                break;
             }
 
-            while (true)
+            string mimeType = string.Empty;
+
+            if (System.IO.Path.GetExtension(fileName) == ".jpg")
             {
-                string mimeType = string.Empty;
-
-                if (System.IO.Path.GetExtension(fileName) == ".jpg")
-                {
-                    mimeType = "image/jpeg";
-                }
-                else if (System.IO.Path.GetExtension(fileName) == ".jpeg")
-                {
-                    mimeType = StringDecoder.DecodeString(980);
-                }
-                else if (System.IO.Path.GetExtension(fileName) == ".png")
-                {
-                    mimeType = "image/png";
-                }
-                else if (System.IO.Path.GetExtension(fileName) == ".svg")
-                {
-                    mimeType = "image/svg+xml";
-                }
-                else if (System.IO.Path.GetExtension(fileName) == StringDecoder.DecodeString(944))
-                {
-                    mimeType = StringDecoder.DecodeString(1084);
-                }
-                else
-                {
-                    mimeType = "text/plain";
-                }
-
-                return new WebResourceResponse(mimeType, "UTF-8", new MemoryStream(buffer));
+                mimeType = "image/jpeg";
             }
+            else if (System.IO.Path.GetExtension(fileName) == ".jpeg")
+            {
+                mimeType = StringDecoder.DecodeString(980);
+            }
+            else if (System.IO.Path.GetExtension(fileName) == ".png")
+            {
+                mimeType = "image/png";
+            }
+            else if (System.IO.Path.GetExtension(fileName) == ".svg")
+            {
+                mimeType = "image/svg+xml";
+            }
+            else if (System.IO.Path.GetExtension(fileName) == StringDecoder.DecodeString(944))
+            {
+                mimeType = StringDecoder.DecodeString(1084);
+            }
+            else
+            {
+                mimeType = "text/plain";
+            }
+
+            return new WebResourceResponse(mimeType, "UTF-8", new MemoryStream(buffer));
         }
 
         public void LoadResourceMap()
@@ -247,10 +229,9 @@ namespace WebShell
             {
                 string content = System.IO.File.ReadAllText(System.IO.Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static", "version.txt"));
 
-                while (!string.IsNullOrEmpty(content))
+                if (!string.IsNullOrEmpty(content))
                 {
                     ret = int.Parse(content);
-                    break;
                 }
             }
             catch (System.Exception ex)
@@ -330,130 +311,98 @@ namespace WebShell
 
         byte[] Encrypt(byte[] clearBytes, byte[] passwordBytes)
         {
-            while (true)
+            byte[] encryptedBytes = null;
+
+            byte[] saltBytes = CreateSalt();
+
+            using (MemoryStream ms = new MemoryStream())
             {
-                while (true)
+                using (RijndaelManaged AES = new RijndaelManaged())
                 {
-                    byte[] encryptedBytes = null;
+                    AES.KeySize = 256;
+                    AES.BlockSize = 128;
 
-                    byte[] saltBytes = CreateSalt();
+                    var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
+                    AES.Key = key.GetBytes(AES.KeySize / 8);
+                    AES.IV = key.GetBytes(AES.BlockSize / 8);
 
-                    while (true)
+                    AES.Mode = CipherMode.CBC;
+
+                    using (var cs = new CryptoStream(ms, AES.CreateEncryptor(), CryptoStreamMode.Write))
                     {
-                        using (MemoryStream ms = new MemoryStream())
-                        {
-                            using (RijndaelManaged AES = new RijndaelManaged())
-                            {
-                                AES.KeySize = 256;
-                                AES.BlockSize = 128;
-
-                                var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
-                                AES.Key = key.GetBytes(AES.KeySize / 8);
-                                AES.IV = key.GetBytes(AES.BlockSize / 8);
-
-                                AES.Mode = CipherMode.CBC;
-
-                                using (var cs = new CryptoStream(ms, AES.CreateEncryptor(), CryptoStreamMode.Write))
-                                {
-                                    cs.Write(clearBytes, 0, clearBytes.Length);
-                                    cs.Close();
-                                }
-
-                                encryptedBytes = ms.ToArray();
-                            }
-                        }
-
-                        break;
+                        cs.Write(clearBytes, 0, clearBytes.Length);
+                        cs.Close();
                     }
-                    return encryptedBytes;
+
+                    encryptedBytes = ms.ToArray();
                 }
             }
+            return encryptedBytes;
         }
 
         byte[] Decrypt(byte[] cipherBytes, byte[] passwordBytes)
         {
-            while (true)
+            byte[] clearBytes = null;
+
+            byte[] saltBytes = CreateSalt();
+
+            try
             {
-                byte[] clearBytes = null;
-
-                byte[] saltBytes = CreateSalt();
-
-                try
+                using (MemoryStream ms = new MemoryStream())
                 {
-                    using (MemoryStream ms = new MemoryStream())
+                    using (RijndaelManaged AES = new RijndaelManaged())
                     {
-                        using (RijndaelManaged AES = new RijndaelManaged())
+                        AES.KeySize = 256;
+                        AES.BlockSize = 128;
+
+                        var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
+                        AES.Key = key.GetBytes(AES.KeySize / 8);
+                        AES.IV = key.GetBytes(AES.BlockSize / 8);
+
+                        AES.Mode = CipherMode.CBC;
+
+                        using (var cs = new CryptoStream(ms, AES.CreateDecryptor(), CryptoStreamMode.Write))
                         {
-                            AES.KeySize = 256;
-                            AES.BlockSize = 128;
-
-                            var key = new Rfc2898DeriveBytes(passwordBytes, saltBytes, 1000);
-                            AES.Key = key.GetBytes(AES.KeySize / 8);
-                            AES.IV = key.GetBytes(AES.BlockSize / 8);
-
-                            AES.Mode = CipherMode.CBC;
-
-                            using (var cs = new CryptoStream(ms, AES.CreateDecryptor(), CryptoStreamMode.Write))
-                            {
-                                cs.Write(cipherBytes, 0, cipherBytes.Length);
-                                cs.Close();
-                            }
-
-                            while (true)
-                            {
-                                clearBytes = ms.ToArray();
-                                break;
-                            }
+                            cs.Write(cipherBytes, 0, cipherBytes.Length);
+                            cs.Close();
                         }
+
+                        clearBytes = ms.ToArray();
                     }
                 }
-                catch (System.Exception ex)
-                {
-
-                }
-
-                return clearBytes;
             }
+            catch (System.Exception ex)
+            {
+
+            }
+
+            return clearBytes;
         }
 
         void EncryptFileWithPassphrase(string sourceFilePath, string encodedFilePath)
         {
-            while (true)
-            {
-                byte[] clearBytes = System.IO.File.ReadAllBytes(sourceFilePath);
-                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
+            byte[] clearBytes = System.IO.File.ReadAllBytes(sourceFilePath);
+            byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
 
-                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+            passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
-                while (true)
-                {
-                    byte[] cipherBytes = Encrypt(clearBytes, passwordBytes);
-                    System.IO.File.WriteAllBytes(encodedFilePath, cipherBytes);
-
-                    break;
-                }
-                break;
-            }
+            byte[] cipherBytes = Encrypt(clearBytes, passwordBytes);
+            System.IO.File.WriteAllBytes(encodedFilePath, cipherBytes);
         }
 
         void DecryptFileWithPassphrase(string sourceFilePath, string outputFilePath)
         {
-            while (true)
-            {
-                byte[] cipherBytes = System.IO.File.ReadAllBytes(sourceFilePath);
-                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
-                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+            byte[] cipherBytes = System.IO.File.ReadAllBytes(sourceFilePath);
+            byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
+            passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
-                byte[] clearBytes = Decrypt(cipherBytes, passwordBytes);
-                System.IO.File.WriteAllBytes(outputFilePath, clearBytes);
-
-                break;
-            }
+            byte[] clearBytes = Decrypt(cipherBytes, passwordBytes);
+            System.IO.File.WriteAllBytes(outputFilePath, clearBytes);
         }
 
         byte[] GetLocalAssetFile(string fileName)
         {
-            while (fragment != null)
+            if (fragment != null)
             {
                 return fragment.GetLocalAssetFile(fileName);
             }
@@ -466,37 +415,24 @@ namespace WebShell
             byte[] buffer;
             byte[] passwordBytes;
 
-            while (true)
-            {
-                do
-                {
-                    buffer = System.IO.File.ReadAllBytes(file);
-                } while (false);
+            buffer = System.IO.File.ReadAllBytes(file);
 
-                passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
+            passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
 
-                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
-
-                break;
-            }
+            passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
             return Decrypt(buffer, passwordBytes);
         }
 
         void EncryptToFile(string value, string outputFilePath)
         {
-            while (true)
-            {
-                byte[] clearBytes = System.Text.Encoding.UTF8.GetBytes(value);
-                byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
+            byte[] clearBytes = System.Text.Encoding.UTF8.GetBytes(value);
+            byte[] passwordBytes = System.Text.Encoding.UTF8.GetBytes(GetPassphrase());
 
-                passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
+            passwordBytes = SHA256.Create().ComputeHash(passwordBytes);
 
-                byte[] cipherBytes = Encrypt(clearBytes, passwordBytes);
-                System.IO.File.WriteAllBytes(outputFilePath, cipherBytes);
-
-                break;
-            }
+            byte[] cipherBytes = Encrypt(clearBytes, passwordBytes);
+            System.IO.File.WriteAllBytes(outputFilePath, cipherBytes);
         }
 
         public async Task<string> DownloadAndUnpackAsync(string serverEndPoint, string themeCssEndPoint, FileTransferProgressIndicator progressHandler)
@@ -513,87 +449,58 @@ namespace WebShell
 
             download_file = Path.Combine(download_file, "content.zip");
 
-            while (true)
+            try
             {
-                try
+                int download_status;
+
+                download_status = await new AppLib.GetUpdatesUrl("", 1, "").DownloadFileAsync(serverEndPoint, download_file,
+                    StringDecoder.DecodeString(628), progressHandler, null);
+
+                if (download_status == 200)
                 {
-                    int download_status;
+                    String download_dir = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static");
 
-                    download_status = await new AppLib.GetUpdatesUrl("", 1, "").DownloadFileAsync(serverEndPoint, download_file,
-                        StringDecoder.DecodeString(628), progressHandler, null);
-
-                    while (true)
+                    if (Directory.Exists(download_dir))
                     {
-                        if (download_status == 200)
+                        foreach (var f in (new DirectoryInfo(download_dir)).GetFiles())
                         {
-                            String download_dir = Path.Combine(PlatformUtils.GetAppDataDirectoryPath(), "content/static");
-
-                            while (true)
-                            {
-                                if (Directory.Exists(download_dir))
-                                {
-                                    while (true)
-                                    {
-                                        foreach (var f in (new DirectoryInfo(download_dir)).GetFiles())
-                                        {
-                                            f.Delete();
-                                        }
-
-                                        break;
-                                    }
-                                }
-
-                                break;
-                            }
-
-                            ZipFile.ExtractToDirectory(download_file, download_dir, true);
-
-                            if (!string.IsNullOrEmpty(themeCssEndPoint))
-                            {
-                                string theme_file = Path.Combine(download_dir, "index.html");
-
-                                using WebClient wbc = new WebClient();
-                                wbc.DownloadFile(new Uri(themeCssEndPoint), theme_file);
-                            }
-
-                            SaveAppDataVersion(appDataVersion);
-
-                            while (true)
-                            {
-                                if (File.Exists(download_file))
-                                {
-                                    while (true)
-                                    {
-                                        File.Delete(download_file);
-                                        break;
-                                    }
-                                }
-
-                                break;
-                            }
-
-                            break;
+                            f.Delete();
                         }
-
-                        ret = "Failed to download session info. Error status:";
-                        break;
                     }
-                }
-                catch (System.Exception df)
-                {
-                    if (df != null)
+
+                    ZipFile.ExtractToDirectory(download_file, download_dir, true);
+
+                    if (!string.IsNullOrEmpty(themeCssEndPoint))
                     {
-                        ret = df.Message;
+                        string theme_file = Path.Combine(download_dir, "index.html");
+
+                        using WebClient wbc = new WebClient();
+                        wbc.DownloadFile(new Uri(themeCssEndPoint), theme_file);
+                    }
+
+                    SaveAppDataVersion(appDataVersion);
+
+                    if (File.Exists(download_file))
+                    {
+                        File.Delete(download_file);
                     }
                 }
-
-                break;
+                else
+                {
+                    ret = "Failed to download session info. Error status:";
+                }
+            }
+            catch (System.Exception df)
+            {
+                if (df != null)
+                {
+                    ret = df.Message;
+                }
             }
 
-            while (File.Exists(download_file))
+            if (File.Exists(download_file))
             {
                 File.Delete(download_file);
-                break;
             }
 
             return ret;
