@@ -121,9 +121,9 @@ namespace AppLib
                 }
                 else if (command == StringDecoder.DecodeString(3786))
                 {
-                    var alclause = StringDecoder.DecodeString(3876);
+                    var allClause = StringDecoder.DecodeString(3876);
 
-                    var appMessagesForDeletion = this.m_MainAppState.InstDal.QueryRecords<Post>(alclause);
+                    var appMessagesForDeletion = this.m_MainAppState.InstDal.QueryRecords<Post>(allClause);
 
                     var messageFilesFolderPath = System.IO.Path.Combine(this.m_MainAppState.MessageFilesPath);
                     var messageThumbnailsFolderPath = System.IO.Path.Combine(this.m_MainAppState.ThumbnailImagesPath);

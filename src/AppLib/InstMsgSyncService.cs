@@ -537,33 +537,33 @@ namespace AppLib
                 var type = obj.Get("type").AsString();
                 if (type == "M")
                 {
-                    var posts = new Post
+                    var post = new Post
                     {
                         Type = 1,
                         Direction = 1
                     };
-                    posts.Version = obj.Get("vrsn").AsString();
-                    posts.Key = obj.Get("key").AsString();
+                    post.Version = obj.Get("vrsn").AsString();
+                    post.Key = obj.Get("key").AsString();
                     var dt = DateTime.Parse(obj.Get("ti").AsString());
-                    posts.PostedAt = dt.ToUniversalTime();
-                    posts.ReceivedAt = DateTime.UtcNow;
-                    posts.IsRatingEnabled = false;
-                    posts.TxtEncoding = obj.Get("txte").AsString();
+                    post.PostedAt = dt.ToUniversalTime();
+                    post.ReceivedAt = DateTime.UtcNow;
+                    post.IsRatingEnabled = false;
+                    post.TxtEncoding = obj.Get("txte").AsString();
                     // Only "base64" and an empty encoding set Txt. Any other encoding leaves it
                     // unset.
-                    if (posts.TxtEncoding == "base64")
-                        posts.Txt = Encoding.UTF8.GetString(Convert.FromBase64String(obj.Get("txt").AsString()));
-                    else if (string.IsNullOrEmpty(posts.TxtEncoding))
-                        posts.Txt = obj.Get("txt").AsString();
+                    if (post.TxtEncoding == "base64")
+                        post.Txt = Encoding.UTF8.GetString(Convert.FromBase64String(obj.Get("txt").AsString()));
+                    else if (string.IsNullOrEmpty(post.TxtEncoding))
+                        post.Txt = obj.Get("txt").AsString();
 
-                    posts.State = -2;
-                    posts.PostedByUser = obj.Get("pusr").AsString();
-                    posts.PostedBy = obj.Get("posr").AsString();
+                    post.State = -2;
+                    post.PostedByUser = obj.Get("pusr").AsString();
+                    post.PostedBy = obj.Get("posr").AsString();
                     // Visibility is 1 when the field is absent.
-                    posts.Visibility = obj.Get("vs").AsInteger() ?? 1;
+                    post.Visibility = obj.Get("vs").AsInteger() ?? 1;
 
                     // A failed save counts as a retry, not as a network failure.
-                    if (!AddPost(posts, _instDal))
+                    if (!AddPost(post, _instDal))
                         return WEB_GIVEUP;
 
                     _addedNewMsgCount++;
@@ -574,36 +574,36 @@ namespace AppLib
                 if (type == "F" || type == "RATING")
                 {
                     var isRating = type == "RATING";
-                    var posts = new Post
+                    var post = new Post
                     {
                         Type = isRating ? 3 : 2,
                         Direction = 1,
                         State = -6
                     };
-                    posts.Version = obj.Get("vrsn").AsString();
-                    posts.Key = obj.Get("key").AsString();
+                    post.Version = obj.Get("vrsn").AsString();
+                    post.Key = obj.Get("key").AsString();
                     var dt = DateTime.Parse(obj.Get("ti").AsString());
-                    posts.PostedAt = dt.ToUniversalTime();
-                    posts.ReceivedAt = DateTime.UtcNow;
-                    posts.IsRatingEnabled = isRating;
-                    posts.TxtEncoding = obj.Get("txte").AsString();
-                    if (posts.TxtEncoding == "base64")
-                        posts.Txt = Encoding.UTF8.GetString(Convert.FromBase64String(obj.Get("txt").AsString()));
-                    else if (string.IsNullOrEmpty(posts.TxtEncoding))
-                        posts.Txt = obj.Get("txt").AsString();
+                    post.PostedAt = dt.ToUniversalTime();
+                    post.ReceivedAt = DateTime.UtcNow;
+                    post.IsRatingEnabled = isRating;
+                    post.TxtEncoding = obj.Get("txte").AsString();
+                    if (post.TxtEncoding == "base64")
+                        post.Txt = Encoding.UTF8.GetString(Convert.FromBase64String(obj.Get("txt").AsString()));
+                    else if (string.IsNullOrEmpty(post.TxtEncoding))
+                        post.Txt = obj.Get("txt").AsString();
 
-                    posts.ResId = obj.Get("res").AsString();
-                    posts.ResName = obj.Get("resn").AsString();
-                    posts.FileSizeText = obj.Get("szt").AsString();
-                    posts.Visibility = obj.Get("vs").AsInteger() ?? 1;
+                    post.ResId = obj.Get("res").AsString();
+                    post.ResName = obj.Get("resn").AsString();
+                    post.FileSizeText = obj.Get("szt").AsString();
+                    post.Visibility = obj.Get("vs").AsInteger() ?? 1;
                     // A file post with no resource name is not stored. The result is WEB_SUCCESS,
                     // so its key is removed.
-                    if (string.IsNullOrEmpty(posts.ResName))
+                    if (string.IsNullOrEmpty(post.ResName))
                         return ret;
 
                     // Only the file name part of the server value is used, so the file lands
                     // directly in MessageFilesPath. "." and ".." are rejected.
-                    var resName = Path.GetFileName(posts.ResName);
+                    var resName = Path.GetFileName(post.ResName);
                     if (string.IsNullOrEmpty(resName) || resName == "." || resName == "..")
                         return ret;
 
@@ -614,17 +614,17 @@ namespace AppLib
                     if (!FileUtils.GetUniqueFilePath(ref localFilePath))
                         return ret;
 
-                    posts.LocalImageFileName = Path.GetFileName(localFilePath);
-                    posts.FileExtension = FileUtils.GetFileExtension(localFilePath);
-                    posts.PostedByUser = obj.Get("pusr").AsString();
-                    posts.PostedBy = obj.Get("posr").AsString();
+                    post.LocalImageFileName = Path.GetFileName(localFilePath);
+                    post.FileExtension = FileUtils.GetFileExtension(localFilePath);
+                    post.PostedByUser = obj.Get("pusr").AsString();
+                    post.PostedBy = obj.Get("posr").AsString();
                     // An AMR rating file gets a duration of -1.
-                    if (isRating && posts.FileExtension.ToLower() == ".amr")
+                    if (isRating && post.FileExtension.ToLower() == ".amr")
                     {
-                        posts.AudioDurationInMs = -1;
+                        post.AudioDurationInMs = -1;
                     }
 
-                    if (!AddPost(posts, _instDal))
+                    if (!AddPost(post, _instDal))
                         return WEB_GIVEUP;
 
                     _addedNewMsgCount++;
@@ -640,7 +640,7 @@ namespace AppLib
                         {
                             var intent = new Intent(this, typeof(FileSyncService));
                             intent.PutExtra(global::Resources.StringDecoder.DecodeString(3498), global::Resources.StringDecoder.DecodeString(3652));
-                            intent.PutExtra(global::Resources.StringDecoder.DecodeString(3636), posts.Key);
+                            intent.PutExtra(global::Resources.StringDecoder.DecodeString(3636), post.Key);
                             StartService(intent);
                         }
                     }

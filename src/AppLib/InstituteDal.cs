@@ -27,16 +27,16 @@ namespace AppLib
 		/// </summary>
 		public bool InitializeDb()
 		{
-            var p = new DbInfo();
+            var dbInfo = new DbInfo();
             // A failed read, as on a fresh install with no DbInfo table, leaves version 0 and
             // leads to a full create.
             try {
-                p = GetItem<DbInfo>("DbInfo");
+                dbInfo = GetItem<DbInfo>("DbInfo");
             } catch (Exception) { }
 
             // A fresh database is created straight at version 3, with unique RefNo indexes on
             // every table.
-            if (p.Version == 0) {
+            if (dbInfo.Version == 0) {
                 Database.CreateTable<DownloadQueue>();
                 Database.CreateIndex("DownloadQueue", "RefNo", true);
                 Database.CreateTable<Post>();
@@ -52,21 +52,21 @@ namespace AppLib
                 Database.CreateTable<SyncUpdate>();
                 Database.CreateIndex("SyncUpdate", "RefNo", true);
                 Database.CreateTable<DbInfo>();
-                p.Key = "DbInfo";
-                p.Version = 3;
-                SaveItem(p);
-            } else if (p.Version == 1) {
+                dbInfo.Key = "DbInfo";
+                dbInfo.Version = 3;
+                SaveItem(dbInfo);
+            } else if (dbInfo.Version == 1) {
                 Database.CreateTable<Post>();
-                p.Version = 2;
-                SaveItem(p);
+                dbInfo.Version = 2;
+                SaveItem(dbInfo);
             }
 
             // Kept as a separate if rather than else-if so upgrades can run in a chain.
-            if (p.Version == 2) {
+            if (dbInfo.Version == 2) {
                 Database.CreateTable<SynchronizedUpdates>();
                 Database.CreateTable<SyncUpdate>();
-                p.Version = 3;
-                SaveItem(p);
+                dbInfo.Version = 3;
+                SaveItem(dbInfo);
             }
 
             return false;
